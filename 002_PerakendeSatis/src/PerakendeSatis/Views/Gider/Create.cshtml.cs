@@ -1,0 +1,18 @@
+using System.ComponentModel.DataAnnotations;
+using Microsoft.AspNetCore.Antiforgery;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Mvc.Rendering;
+using Microsoft.AspNetCore.Mvc.RazorPages;
+using Microsoft.EntityFrameworkCore;
+using PerakendeSatis.Models;
+using PerakendeSatis.Services;
+namespace PerakendeSatis.Views.Gider;
+/// <summary>
+/// Handles GET only and loads no data; the page renders from its markup.
+/// </summary>
+public class CreateModel : PageModel
+{
+    public void OnGet()
+    {
+    }
+}

@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace PerakendeTakip.Client;
+
+public partial class App : Application
+{
+}
