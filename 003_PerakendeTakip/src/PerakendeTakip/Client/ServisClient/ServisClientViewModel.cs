@@ -114,7 +114,7 @@ public sealed class ServisClientViewModel : ObservableObject
             IsServiceRecordsLoading = true;
             ServiceRecordsStatusText = "Servis kayitlari yukleniyor...";
 
-            var items = await _serviceRecordService.GetAsync(Session.CenterBaseUrl);
+            var items = await _serviceRecordService.GetAsync(Session.CenterBaseUrl, CancellationToken.None);
 
             ServiceRecords.Clear();
             foreach (var item in items)
