@@ -1,4 +1,5 @@
 using ParakendeTakip.Models;
+using System.IO;
 using System.Text.Json;
 
 namespace ParakendeTakip.Services;
