@@ -1,5 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using PerakendeSatis.Data;
+using PerakendeSatis.Helpers;
 using PerakendeSatis.Services;
 
 var builder = WebApplication.CreateBuilder(args);
@@ -37,6 +38,7 @@ using (var scope = app.Services.CreateScope())
 app.UseExceptionHandler("/Home/Error");
 app.UseStaticFiles();
 app.UseRouting();
+app.Use(ClientTerminalMiddleware.InvokeAsync);
 app.UseSession();
 app.MapControllerRoute("default", "{controller=Home}/{action=Index}/{id?}");
 

@@ -57,7 +57,7 @@ namespace PerakendeSatis.Controllers
             }
 
             var existing = await _context.BekleyenClientTalepleri
-                .FirstOrDefaultAsync(x => x.RequestCode == request.RequestCode, cancellationToken);
+                .FirstOrDefaultAsync(x => x.RequestCode == request.RequestCode.Trim(), cancellationToken);
 
             if (existing is null)
             {
