@@ -1,5 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using PerakendeSatis.Data;
+using PerakendeSatis.Models;
+using PerakendeSatis.Security;
 using PerakendeSatis.Services;
 
 var builder = WebApplication.CreateBuilder(args);
@@ -13,6 +15,17 @@ builder.Services.AddHttpClient();
 builder.Services.AddHttpContextAccessor();
 builder.Services.AddDistributedMemoryCache();
 builder.Services.AddSession(options => options.IdleTimeout = TimeSpan.FromMinutes(30));
+builder.Services.AddSingleton<ServisKilitGuvenlikService>();
+builder.Services.AddSingleton<AppOperationLogService>();
+builder.Services.AddSingleton<MobileAccessService>();
+builder.Services.Configure<PairingRegistrySettings>(builder.Configuration.GetSection("PairingRegistry"));
+builder.Services.AddSingleton<PairingRegistryClientService>();
+builder.Services.AddHostedService(services => services.GetRequiredService<PairingRegistryClientService>());
+// The desktop shell's stamped session copy; missing or invalid gives an empty payload, which the licence panel refuses.
+builder.Services.AddSingleton(ServerSessionProtector.Load(ServerSessionProtector.SessionFolder, ServerSessionProtector.GetHardwareId()));
+builder.Services.AddSingleton<CloudBackupPanelClient>();
+builder.Services.AddSingleton<CloudBackupSyncService>();
+builder.Services.AddHostedService(services => services.GetRequiredService<CloudBackupSyncService>());
 
 var app = builder.Build();
 

@@ -24,8 +24,12 @@ public class AppOperationLogService
 
     public AppOperationLogService()
     {
+        // %ProgramData% on Windows, where the desktop shell keeps its files too; elsewhere the common data
+        // folder (/usr/share) needs root, so the user's own data folder (~/.local/share) is used.
         _logDirectory = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
+            Environment.GetFolderPath(OperatingSystem.IsWindows()
+                ? Environment.SpecialFolder.CommonApplicationData
+                : Environment.SpecialFolder.LocalApplicationData),
             "PerakendeTakip",
             "logs");
     }
