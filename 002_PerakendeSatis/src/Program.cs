@@ -13,6 +13,11 @@ builder.Services.AddHttpClient();
 builder.Services.AddHttpContextAccessor();
 builder.Services.AddDistributedMemoryCache();
 builder.Services.AddSession(options => options.IdleTimeout = TimeSpan.FromMinutes(30));
+// One HaremMarketService keeps the feed connection and serves the rates sales are priced at.
+builder.Services.AddSingleton<HaremMarketService>();
+builder.Services.AddSingleton<IMarketRates>(sp => sp.GetRequiredService<HaremMarketService>());
+builder.Services.AddHostedService(sp => sp.GetRequiredService<HaremMarketService>());
+builder.Services.AddSingleton<ProductPricingService>();
 
 var app = builder.Build();
 

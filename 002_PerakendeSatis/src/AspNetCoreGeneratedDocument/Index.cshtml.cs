@@ -424,7 +424,7 @@ Write(urun.Stok);
                 // satisGonder opens the receipt window before the sale request, while still inside
                 // the click or key handler. Browsers commonly block window.open calls made later
                 // from a fetch callback. The window shows a placeholder first. It is sent to
-                // /Satis/Fis/{saleId} on success, and closed on failure or when no saleId comes
+                // /Satis/Fis/{satisId} on success, and closed on failure or when no satisId comes
                 // back.
                 WriteLiteral(@"
     <script>
@@ -754,16 +754,16 @@ Write(urun.Stok);
                     return response.json();
                 })
                 .then(data => {
-                    if (!data.success) {
-                        throw new Error(data.message || ""Satış kaydedilemedi."");
+                    if (!data.basarili) {
+                        throw new Error(data.mesaj || ""Satış kaydedilemedi."");
                     }
 
                     stoklariDusur(kalemler);
                     sepet = [];
                     sepetiGoster();
 
-                    if (data.saleId) {
-                        const fisUrl = `/Satis/Fis/${data.saleId}`;
+                    if (data.satisId) {
+                        const fisUrl = `/Satis/Fis/${data.satisId}`;
 
                         if (printWindow) {
                             printWindow.location = fisUrl;

@@ -153,7 +153,7 @@ namespace PerakendeSatis.Controllers
                 {
                     Urun = g.Key,
                     Adet = g.Sum(x => x.Adet),
-                    Tutar = g.Sum(x => x.Toplam)
+                    Ciro = g.Sum(x => x.Toplam)
                 })
                 .OrderByDescending(x => x.Adet)
                 .Take(20)

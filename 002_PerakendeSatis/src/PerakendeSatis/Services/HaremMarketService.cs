@@ -14,7 +14,8 @@ public sealed record MarketSnapshot(bool Available, string? QuoteId, DateTime? R
 /// </summary>
 public sealed class HaremMarketService : BackgroundService, IMarketRates
 {
-    private static readonly Uri Feed = new("wss://hrmsocketonly.haremaltin.com/socket.io/?EIO=4&transport=websocket");
+    // The feed address is the HaremMarket:FeedUrl setting; without it the Harem live feed is used.
+    private readonly Uri Feed;
     private readonly ILogger<HaremMarketService> _logger;
     private readonly object gate = new();
     private readonly Dictionary<string, MarketQuote> quotes = new();
@@ -27,7 +28,11 @@ public sealed class HaremMarketService : BackgroundService, IMarketRates
     private DateTime? usdReceivedAt;
     private bool connected;
     private string? offerId;
-    public HaremMarketService(ILogger<HaremMarketService> logger) => _logger = logger;
+    public HaremMarketService(ILogger<HaremMarketService> logger, IConfiguration configuration)
+    {
+        _logger = logger;
+        Feed = new(configuration["HaremMarket:FeedUrl"] ?? "wss://hrmsocketonly.haremaltin.com/socket.io/?EIO=4&transport=websocket");
+    }
     public MarketSnapshot GetSnapshot()
     {
         lock (gate)
