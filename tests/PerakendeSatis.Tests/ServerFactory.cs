@@ -11,7 +11,10 @@ public sealed class ServerFactory : WebApplicationFactory<Program>
 {
     public string Root { get; } = Directory.CreateTempSubdirectory("perakende-test-").FullName;
 
-    protected override void ConfigureWebHost(IWebHostBuilder builder) => builder.UseContentRoot(Root);
+    /// <summary>The market feed the server connects to; by default a closed loopback port, so no test reaches the outside feed.</summary>
+    public string FeedUrl { get; init; } = "ws://127.0.0.1:9/socket.io/?EIO=4&transport=websocket";
+
+    protected override void ConfigureWebHost(IWebHostBuilder builder) => builder.UseContentRoot(Root).UseSetting("HaremMarket:FeedUrl", FeedUrl);
 
     public void WithDb(Action<AppDbContext> action)
     {
