@@ -27,6 +27,11 @@ builder.Services.AddSingleton(ServerSessionProtector.Load(ServerSessionProtector
 builder.Services.AddSingleton<CloudBackupPanelClient>();
 builder.Services.AddSingleton<CloudBackupSyncService>();
 builder.Services.AddHostedService(services => services.GetRequiredService<CloudBackupSyncService>());
+// One HaremMarketService keeps the feed connection and serves the rates sales are priced at.
+builder.Services.AddSingleton<HaremMarketService>();
+builder.Services.AddSingleton<IMarketRates>(sp => sp.GetRequiredService<HaremMarketService>());
+builder.Services.AddHostedService(sp => sp.GetRequiredService<HaremMarketService>());
+builder.Services.AddSingleton<ProductPricingService>();
 
 var app = builder.Build();
 
