@@ -22,6 +22,13 @@ builder.Services.AddSingleton<MobileAccessService>();
 builder.Services.Configure<PairingRegistrySettings>(builder.Configuration.GetSection("PairingRegistry"));
 builder.Services.AddSingleton<PairingRegistryClientService>();
 builder.Services.AddHostedService(services => services.GetRequiredService<PairingRegistryClientService>());
+// The registry/relay role (PairingController, RelayController) and the center's relay agent that answers through it.
+builder.Services.AddSingleton<InMemoryPairingRegistryService>();
+builder.Services.AddSingleton<InMemoryRelayHubService>();
+builder.Services.AddSingleton<RelayPhotoTrafficService>();
+builder.Services.AddHttpClient(nameof(RelayAgentService)).ConfigurePrimaryHttpMessageHandler(() => new SocketsHttpHandler { AllowAutoRedirect = false, UseCookies = false });
+builder.Services.AddHostedService<RelayAgentService>();
+builder.Services.AddScoped<RetailOperationFacade>();
 // The desktop shell's stamped session copy; missing or invalid gives an empty payload, which the licence panel refuses.
 builder.Services.AddSingleton(ServerSessionProtector.Load(ServerSessionProtector.SessionFolder, ServerSessionProtector.GetHardwareId()));
 builder.Services.AddSingleton<CloudBackupPanelClient>();
@@ -57,6 +64,7 @@ app.UseExceptionHandler("/Home/Error");
 app.UseStaticFiles();
 app.UseRouting();
 app.Use(ClientTerminalMiddleware.InvokeAsync);
+app.Use(MobileAccessMiddleware.InvokeAsync);
 app.UseSession();
 app.MapControllerRoute("default", "{controller=Home}/{action=Index}/{id?}");
 

@@ -16,3 +16,11 @@ public class StartPairingRequest
 {
     public string? CenterId { get; set; }
 }
+
+/// <summary>Body of api/pairing/complete: a phone consuming a remote pairing code.</summary>
+public class CompletePairingRequest
+{
+    public string? PairCode { get; set; }
+    public string? MobileDeviceFingerprint { get; set; }
+    public string? MobileDeviceName { get; set; }
+}
