@@ -87,7 +87,7 @@ public sealed class RelayController : ControllerBase
     [HttpPut("{centerId}/{**path}", Order = 0)]
     [HttpPatch("{centerId}/{**path}", Order = 0)]
     [HttpDelete("{centerId}/{**path}", Order = 0)]
-    public async Task<IActionResult> ForwardToCenter(string centerId, string path, CancellationToken cancellationToken)
+    public async Task<IActionResult> ForwardToCenter(string centerId, string? path, CancellationToken cancellationToken)
     {
         if (!_pairingRegistry.IsCenterOnline(centerId))
         {

@@ -12,7 +12,7 @@ public sealed class RelayPhotoTrafficService
     private readonly ConcurrentDictionary<string, SemaphoreSlim> _gates = new(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>True for the Servis photo actions (Fotograf, Fotograflar, FotografEkle, FotografSil, FotografKayitOnayi), with or without a leading slash.</summary>
-    public static bool IsPhoto(string path)
+    public static bool IsPhoto(string? path)
         => (path ?? string.Empty).Split('?')[0].TrimStart('/').StartsWith("Servis/Fotograf", StringComparison.OrdinalIgnoreCase);
 
     /// <summary>A lease to dispose after the transfer, or null when no turn came within the wait limit.</summary>
