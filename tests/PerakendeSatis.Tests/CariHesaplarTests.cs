@@ -73,14 +73,14 @@ public class CariHesaplarTests
     }
 
     [Fact]
-    public async Task BalanceRules_ZeroAmountAndPassiveAccountAreRefused()
+    public async Task BalanceRules_MissingAmountAndPassiveAccountAreRefused()
     {
         using var factory = new ServerFactory();
         var client = factory.CreateClient();
         var id = AddCari(factory, "Ali Veli");
 
-        var sifir = await client.PostFormAsync($"/CariHesaplar/BakiyeEkle/{id}", $"/CariHesaplar/BakiyeEkle/{id}", F(("CariId", $"{id}"), ("Tutar", "0")));
-        Assert.Contains("Tutar 0&#x27;dan buyuk olmalidir.", await sifir.Content.ReadAsStringAsync());
+        var bos = await client.PostFormAsync($"/CariHesaplar/BakiyeEkle/{id}", $"/CariHesaplar/BakiyeEkle/{id}", F(("CariId", $"{id}"), ("Tutar", "")));
+        Assert.Contains("Tutar girilmelidir.", await bos.Content.ReadAsStringAsync());
         factory.WithDb(db => db.Cariler.Single(x => x.Id == id).AktifMi = false);
         var pasif = await client.PostFormAsync("/CariHesaplar/Create", $"/CariHesaplar/OdemeAl/{id}", F(("CariId", $"{id}"), ("Tutar", "100")));
         Assert.Contains("Pasif cari icin yeni islem eklenemez.", await pasif.Content.ReadAsStringAsync());

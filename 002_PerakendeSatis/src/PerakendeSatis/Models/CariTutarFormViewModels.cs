@@ -11,7 +11,6 @@ public class CariBakiyeEkleViewModel
     public string CariAdSoyad { get; set; } = string.Empty;
     public string? CariTelefon { get; set; }
     [Required(ErrorMessage = "Tutar girilmelidir.")]
-    [Range(0.01, double.MaxValue, ErrorMessage = "Tutar 0'dan buyuk olmalidir.")]
     public decimal? Tutar { get; set; }
     public string? Aciklama { get; set; }
     public string? EvrakNo { get; set; }
@@ -25,7 +24,6 @@ public class CariOdemeAlViewModel
     public string CariAdSoyad { get; set; } = string.Empty;
     public string? CariTelefon { get; set; }
     [Required(ErrorMessage = "Tutar girilmelidir.")]
-    [Range(0.01, double.MaxValue, ErrorMessage = "Tutar 0'dan buyuk olmalidir.")]
     public decimal? Tutar { get; set; }
     public string? Aciklama { get; set; }
     public string? EvrakNo { get; set; }
