@@ -17,6 +17,8 @@ builder.Services.AddHttpContextAccessor();
 builder.Services.AddDistributedMemoryCache();
 builder.Services.AddSession(options => options.IdleTimeout = TimeSpan.FromMinutes(30));
 builder.Services.AddSingleton<ServisKilitGuvenlikService>();
+builder.Services.AddScoped<ServisGeciciYetkiService>();
+builder.Services.AddScoped<ServisFotografService>();
 builder.Services.AddSingleton<AppOperationLogService>();
 builder.Services.AddSingleton<MobileAccessService>();
 builder.Services.Configure<PairingRegistrySettings>(builder.Configuration.GetSection("PairingRegistry"));

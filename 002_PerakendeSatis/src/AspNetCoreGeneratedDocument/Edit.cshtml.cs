@@ -24,7 +24,6 @@ using PerakendeSatis.Models;
 #nullable disable
 #nullable restore
 #line 3 "C:\Users\zaldera-\source\repos\PerakendeSatis\Views\_ViewImports.cshtml"
-using PerakendeSatis.Services.Runtime;
 
 #line default
 #line hidden
@@ -210,7 +209,7 @@ using PerakendeSatis.Services.Runtime;
             WriteLiteral("\n\n        <div class=\"servis-create-grid\">\n            <div class=\"servis-create-column\">\n                <div>\n                    ");
 #nullable restore
 #line 146 "C:\Users\zaldera-\source\repos\PerakendeSatis\Views\Servis\Edit.cshtml"
-               Write(Html.LabelFor(m => m.CariId, new { @class = "form-label" }, "Cari Hesap (Opsiyonel)"));
+               Write(Html.LabelFor(m => m.CariId, "Cari Hesap (Opsiyonel)", new { @class = "form-label" }));
 
 #line default
 #line hidden
@@ -239,7 +238,7 @@ using PerakendeSatis.Services.Runtime;
             WriteLiteral("\n                    <div class=\"form-text\">Cari secilirse servis kaydi o cari hesabina baglanir.</div>\n                </div>\n\n                <div id=\"cariSecildiBilgi\" class=\"alert alert-info d-none mb-0\">\n                    Cari secildi. Musteri adi ve telefon cari hesaptan otomatik alinacak.\n                </div>\n\n                <div class=\"manual-customer-field\">\n                    ");
 #nullable restore
 #line 156 "C:\Users\zaldera-\source\repos\PerakendeSatis\Views\Servis\Edit.cshtml"
-               Write(Html.LabelFor(m => m.MusteriAd, new { @class = "form-label" }, "Musteri Adi"));
+               Write(Html.LabelFor(m => m.MusteriAd, "Musteri Adi", new { @class = "form-label" }));
 
 #line default
 #line hidden
@@ -265,7 +264,7 @@ using PerakendeSatis.Services.Runtime;
             WriteLiteral("\n                </div>\n\n                <div class=\"manual-customer-field\">\n                    ");
 #nullable restore
 #line 161 "C:\Users\zaldera-\source\repos\PerakendeSatis\Views\Servis\Edit.cshtml"
-               Write(Html.LabelFor(m => m.Telefon, new { @class = "form-label" }, "Telefon"));
+               Write(Html.LabelFor(m => m.Telefon, "Telefon", new { @class = "form-label" }));
 
 #line default
 #line hidden
@@ -283,7 +282,7 @@ using PerakendeSatis.Services.Runtime;
             WriteLiteral("\n                </div>\n\n                <div>\n                    ");
 #nullable restore
 #line 165 "C:\Users\zaldera-\source\repos\PerakendeSatis\Views\Servis\Edit.cshtml"
-               Write(Html.LabelFor(m => m.Marka, new { @class = "form-label" }, "Marka"));
+               Write(Html.LabelFor(m => m.Marka, "Marka", new { @class = "form-label" }));
 
 #line default
 #line hidden
@@ -299,7 +298,7 @@ using PerakendeSatis.Services.Runtime;
             WriteLiteral("\n                </div>\n\n                <div>\n                    ");
 #nullable restore
 #line 169 "C:\Users\zaldera-\source\repos\PerakendeSatis\Views\Servis\Edit.cshtml"
-               Write(Html.LabelFor(m => m.Model, new { @class = "form-label" }, "Model"));
+               Write(Html.LabelFor(m => m.Model, "Model", new { @class = "form-label" }));
 
 #line default
 #line hidden
@@ -315,7 +314,7 @@ using PerakendeSatis.Services.Runtime;
             WriteLiteral("\n                </div>\n\n                <div>\n                    ");
 #nullable restore
 #line 173 "C:\Users\zaldera-\source\repos\PerakendeSatis\Views\Servis\Edit.cshtml"
-               Write(Html.LabelFor(m => m.IMEI, new { @class = "form-label" }, "IMEI / Seri No"));
+               Write(Html.LabelFor(m => m.IMEI, "IMEI / Seri No", new { @class = "form-label" }));
 
 #line default
 #line hidden
@@ -348,7 +347,7 @@ using PerakendeSatis.Services.Runtime;
             WriteLiteral("\n                </div>\n            </div>\n\n            <div class=\"servis-create-column\">\n                <div>\n                    ");
 #nullable restore
 #line 186 "C:\Users\zaldera-\source\repos\PerakendeSatis\Views\Servis\Edit.cshtml"
-               Write(Html.LabelFor(m => m.Ariza, new { @class = "form-label" }, "Ariza Aciklamasi"));
+               Write(Html.LabelFor(m => m.Ariza, "Ariza Aciklamasi", new { @class = "form-label" }));
 
 #line default
 #line hidden
@@ -364,7 +363,7 @@ using PerakendeSatis.Services.Runtime;
             WriteLiteral("\n                </div>\n\n                <div>\n                    ");
 #nullable restore
 #line 190 "C:\Users\zaldera-\source\repos\PerakendeSatis\Views\Servis\Edit.cshtml"
-               Write(Html.LabelFor(m => m.Ucret, new { @class = "form-label" }, "Tahmini Ucret"));
+               Write(Html.LabelFor(m => m.Ucret, "Tahmini Ucret", new { @class = "form-label" }));
 
 #line default
 #line hidden
@@ -400,7 +399,7 @@ using PerakendeSatis.Services.Runtime;
             WriteLiteral("\n\n                    <div class=\"mt-3\">\n                        <button type=\"button\" class=\"btn btn-sm btn-outline-secondary\" onclick=\"resetPattern()\">Temizle</button>\n                    </div>\n\n                    <div class=\"mt-3\">\n                        ");
 #nullable restore
 #line 217 "C:\Users\zaldera-\source\repos\PerakendeSatis\Views\Servis\Edit.cshtml"
-                   Write(Html.LabelFor(m => m.CihazYaziSifre, new { @class = "form-label" }, "Desen yoksa sifre yaz"));
+                   Write(Html.LabelFor(m => m.CihazYaziSifre, "Desen yoksa sifre yaz", new { @class = "form-label" }));
 
 #line default
 #line hidden
