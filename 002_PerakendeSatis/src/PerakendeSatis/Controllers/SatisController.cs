@@ -16,7 +16,7 @@ public class SatisController : Controller
 
     public IActionResult Index()
     {
-        var urunler = _context.Urunler.ToList();
+        var urunler = _context.Urunler.Where(x => x.Aktif).ToList();
         return View(urunler);
     }
 
