@@ -1,53 +1,35 @@
 using Microsoft.AspNetCore.Mvc;
-using Microsoft.EntityFrameworkCore;
-using PerakendeSatis.Data;
 using PerakendeSatis.Models;
+using PerakendeSatis.Services;
 
 namespace PerakendeSatis.Controllers;
 
-/// <summary>Stock entries from the product list (Urun/Index): records a StokGiris and raises the product's stock.</summary>
+/// <summary>Stock entries from the product list (Urun/Index), by the same rules as the mobile API's stock entry.</summary>
 public class StokController : Controller
 {
-    private readonly AppDbContext _context;
+    private readonly RetailOperationFacade _facade;
 
-    public StokController(AppDbContext context) { _context = context; }
+    public StokController(RetailOperationFacade facade) { _facade = facade; }
 
     [HttpPost]
     public async Task<IActionResult> Giris(int urunId, string? firma, string? faturaNo, decimal alisFiyat, int adet)
     {
-        if (adet <= 0)
-            return BadRequest("Stok adedi sifirdan buyuk olmalidir.");
-
-        var urun = await _context.Urunler.FirstOrDefaultAsync(x => x.Id == urunId);
-        if (urun == null) return NotFound();
-
-        urun.Stok += adet;
-        if (alisFiyat > 0)
-            urun.AlisFiyat = alisFiyat;
-
-        _context.StokGirisleri.Add(new StokGiris
+        try
         {
-            UrunId = urunId,
-            Firma = string.IsNullOrWhiteSpace(firma) ? "-" : firma.Trim(),
-            FaturaNo = string.IsNullOrWhiteSpace(faturaNo) ? "-" : faturaNo.Trim(),
-            AlisFiyat = alisFiyat,
-            Adet = adet,
-            Tarih = DateTime.Now
-        });
+            await _facade.AddStockEntryAsync(urunId, new RemoteAddStockEntryRequest(firma ?? "", faturaNo ?? "", alisFiyat, adet), HttpContext.RequestAborted);
+        }
+        catch (InvalidOperationException ex)
+        {
+            return BadRequest(ex.Message);
+        }
 
-        await _context.SaveChangesAsync();
         return Json(true);
     }
 
     [HttpGet]
     public async Task<IActionResult> Detay(int id)
     {
-        var girisler = await _context.StokGirisleri
-            .AsNoTracking()
-            .Where(x => x.UrunId == id)
-            .OrderByDescending(x => x.Tarih)
-            .ToListAsync();
-
+        var girisler = await _facade.GetStockEntriesAsync(id, HttpContext.RequestAborted);
         return Json(girisler.Select(x => new { x.Firma, x.AlisFiyat, x.Adet, x.FaturaNo, Tarih = x.Tarih.ToString("dd.MM.yyyy HH:mm") }));
     }
 }

@@ -4,6 +4,7 @@ using PerakendeSatis.Models;
 using PerakendeSatis.Data;
 using ClosedXML.Excel;
 using PerakendeSatis.Helpers;
+using PerakendeSatis.Services;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Threading.Tasks;
@@ -114,7 +115,7 @@ namespace PerakendeSatis.Controllers
         {
             if (string.IsNullOrWhiteSpace(urun.Barkod))
             {
-                urun.Barkod = GenerateBarcode();
+                urun.Barkod = MobileApiController.GenerateBarcode();
             }
 
             urun.Ad = urun.Ad?.ToUpper() ?? "";
@@ -147,7 +148,7 @@ namespace PerakendeSatis.Controllers
         public async Task<IActionResult> Edit(Urun urun)
         {
             if (string.IsNullOrWhiteSpace(urun.Barkod))
-                urun.Barkod = GenerateBarcode();
+                urun.Barkod = MobileApiController.GenerateBarcode();
 
             var mevcutUrun = await _context.Urunler
                                             .FirstOrDefaultAsync(u => u.Id == urun.Id);
@@ -173,32 +174,11 @@ namespace PerakendeSatis.Controllers
         // Satışta, stok girişinde veya cari fişte kullanılan ürün silinmez, pasife alınır (mobil API ile aynı kural).
         [HttpPost]
         [ValidateAntiForgeryToken]
-        public async Task<IActionResult> Delete(int id)
+        public async Task<IActionResult> Delete(int id, [FromServices] RetailOperationFacade facade)
         {
-            var urun = await _context.Urunler.FirstOrDefaultAsync(x => x.Id == id);
-            if (urun == null) return NotFound();
-
-            if (await _context.SatisKalemleri.AnyAsync(x => x.UrunId == id)
-                || await _context.StokGirisleri.AnyAsync(x => x.UrunId == id)
-                || await _context.CariStokFisDetaylari.AnyAsync(x => x.UrunId == id))
-            {
-                urun.Aktif = false;
-                TempData["ok"] = "Urun gecmis kayitlarda kullanildigi icin silinmedi, pasife alindi.";
-            }
-            else
-            {
-                _context.Urunler.Remove(urun);
-                TempData["ok"] = "Urun silindi.";
-            }
-
-            await _context.SaveChangesAsync();
+            if (!await _context.Urunler.AnyAsync(x => x.Id == id)) return NotFound();
+            TempData["ok"] = await facade.DeleteProductAsync(id, HttpContext.RequestAborted);
             return RedirectToAction(nameof(Index));
-        }
-
-        private static string GenerateBarcode()
-        {
-            var rnd = new Random();
-            return "869" + rnd.Next(100000000, 999999999);
         }
     }
 }
