@@ -27,6 +27,12 @@ builder.Services.AddSingleton(ServerSessionProtector.Load(ServerSessionProtector
 builder.Services.AddSingleton<CloudBackupPanelClient>();
 builder.Services.AddSingleton<CloudBackupSyncService>();
 builder.Services.AddHostedService(services => services.GetRequiredService<CloudBackupSyncService>());
+// The restore state is Fresh when this start creates the database; it then gates the pages until restore or skip.
+builder.Services.AddSingleton(new CloudRestoreLocalState(builder.Environment.ContentRootPath, !File.Exists(databasePath)));
+builder.Services.AddSingleton<CloudRestoreRemoteClient>();
+builder.Services.AddScoped<DatabaseBackupService>();
+builder.Services.AddScoped<CloudRestoreService>();
+builder.Services.AddHostedService<DesktopControlWorker>();
 
 var app = builder.Build();
 
@@ -50,6 +56,15 @@ using (var scope = app.Services.CreateScope())
 
 app.UseExceptionHandler("/Home/Error");
 app.UseStaticFiles();
+// Restore gate: /CloudRestore/* is exempt (Apply waits for the other requests to end); while the fresh-start choice is open, pages go to its screen.
+app.Use(async (context, next) =>
+{
+    if (context.Request.Path.StartsWithSegments("/CloudRestore")) { await next(context); return; }
+    using var lease = CloudRestoreRuntime.EnterRequest();
+    if (lease is null) context.Response.StatusCode = StatusCodes.Status503ServiceUnavailable;
+    else if (HttpMethods.IsGet(context.Request.Method) && !context.Request.Path.StartsWithSegments("/api") && context.RequestServices.GetRequiredService<CloudRestoreLocalState>().GateStartup) context.Response.Redirect("/CloudRestore/Startup");
+    else await next(context);
+});
 app.UseRouting();
 app.Use(ClientTerminalMiddleware.InvokeAsync);
 app.UseSession();

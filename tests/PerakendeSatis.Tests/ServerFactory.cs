@@ -3,6 +3,7 @@ using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
 using PerakendeSatis.Data;
+using PerakendeSatis.Services;
 
 namespace PerakendeSatis.Tests;
 
@@ -10,6 +11,12 @@ namespace PerakendeSatis.Tests;
 public sealed class ServerFactory : WebApplicationFactory<Program>
 {
     public string Root { get; } = Directory.CreateTempSubdirectory("perakende-test-").FullName;
+
+    /// <summary>Unless told otherwise, the fresh database's restore choice is already made (skipped), so pages open.</summary>
+    public ServerFactory(bool restoreChoiceMade = true)
+    {
+        if (restoreChoiceMade) new CloudRestoreLocalState(Root, freshDatabase: true).Change(s => s with { ChoiceHandled = true });
+    }
 
     protected override void ConfigureWebHost(IWebHostBuilder builder) => builder.UseContentRoot(Root);
 

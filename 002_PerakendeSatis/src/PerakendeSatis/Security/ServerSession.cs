@@ -43,8 +43,7 @@ public static class ServerSessionProtector
 
     /// <summary>
     /// The desktop's hardware id (processor id, BIOS and board serials read through WMI). Null where WMI
-    /// does not exist (not Windows): there the hardware hash cannot be compared and only the stamp,
-    /// program name and expiry are checked.
+    /// does not exist (not Windows): there, as in the shell, the id counts as empty and its hash is compared.
     /// </summary>
     public static string? GetHardwareId()
     {
@@ -88,7 +87,7 @@ public static class ServerSessionProtector
                 && CryptographicOperations.FixedTimeEquals(
                     Convert.FromHexString(ComputeStamp(key, payload)),
                     Convert.FromHexString(payload.Stamp.Trim()))
-                && (hardwareId is null || string.Equals(payload.HardwareIdHash?.Trim(), ComputeHardwareIdHash(hardwareId), StringComparison.OrdinalIgnoreCase))
+                && string.Equals(payload.HardwareIdHash?.Trim(), ComputeHardwareIdHash(hardwareId ?? string.Empty), StringComparison.OrdinalIgnoreCase)
                 && string.Equals(payload.ProgramName?.Trim(), ExpectedProgramName, StringComparison.OrdinalIgnoreCase)
                 && (payload.IsUnlimited || payload.ExpireDate?.Date >= DateTime.Today))
             {

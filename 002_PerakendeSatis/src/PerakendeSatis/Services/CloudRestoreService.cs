@@ -1,4 +1,5 @@
 using System.Data.Common;
+using System.IO.Compression;
 using System.Security.Cryptography;
 using Microsoft.Data.Sqlite;
 using Microsoft.AspNetCore.Hosting;
@@ -37,7 +38,7 @@ public sealed class CloudRestoreService
 
     public async Task<RestoreScreenState> StatusAsync(CancellationToken token)
     {
-        var backup = await _remote.BackupAsync(_local.Value.InstallationId, includeDownloadUrl: false, token);
+        var backup = await _remote.BackupAsync(_local.Value.InstallationId, protect: false, token);
         RestoreApproval? approval = null;
         if (_local.Value.RequestId != null && _local.Value.Status != "Completed")
         {
