@@ -3,6 +3,7 @@ using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
 using PerakendeSatis.Data;
+using PerakendeSatis.Services;
 
 namespace PerakendeSatis.Tests;
 
@@ -13,6 +14,12 @@ public sealed class ServerFactory : WebApplicationFactory<Program>
 
     /// <summary>The market feed the server connects to; by default a closed loopback port, so no test reaches the outside feed.</summary>
     public string FeedUrl { get; init; } = "ws://127.0.0.1:9/socket.io/?EIO=4&transport=websocket";
+
+    /// <summary>Unless told otherwise, the fresh database's restore choice is already made (skipped), so pages open.</summary>
+    public ServerFactory(bool restoreChoiceMade = true)
+    {
+        if (restoreChoiceMade) new CloudRestoreLocalState(Root, freshDatabase: true).Change(s => s with { ChoiceHandled = true });
+    }
 
     protected override void ConfigureWebHost(IWebHostBuilder builder) => builder.UseContentRoot(Root).UseSetting("HaremMarket:FeedUrl", FeedUrl);
 
