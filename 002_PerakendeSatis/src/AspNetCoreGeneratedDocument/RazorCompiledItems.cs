@@ -4,3 +4,4 @@
 [assembly: global::Microsoft.AspNetCore.Razor.Hosting.RazorCompiledItemAttribute(typeof(AspNetCoreGeneratedDocument.Views_Satis_Index), @"mvc.1.0.view", @"/Views/Satis/Index.cshtml")]
 [assembly: global::Microsoft.AspNetCore.Razor.Hosting.RazorCompiledItemAttribute(typeof(AspNetCoreGeneratedDocument.Views_Rapor_EnCokSatanlar), @"mvc.1.0.view", @"/Views/Rapor/EnCokSatanlar.cshtml")]
 [assembly: global::Microsoft.AspNetCore.Razor.Hosting.RazorCompiledItemAttribute(typeof(AspNetCoreGeneratedDocument.Views_Rapor_Gider), @"mvc.1.0.view", @"/Views/Rapor/Gider.cshtml")]
+[assembly: global::Microsoft.AspNetCore.Razor.Hosting.RazorCompiledItemAttribute(typeof(AspNetCoreGeneratedDocument.Views_Servis_Edit), @"mvc.1.0.view", @"/Views/Servis/Edit.cshtml")]
