@@ -77,7 +77,7 @@ public class ClientTerminalTests
     }
 
     [Fact]
-    public async Task ServisTerminal_LandsOnServis_IsRefusedOtherPages_AndListsServiceRecords()
+    public async Task ServisTerminal_LandsOnServis_ReachesItsPages_IsRefusedOthers_AndListsServiceRecords()
     {
         using var factory = new ServerFactory();
         var client = Terminal(factory, "Servis");
@@ -88,6 +88,8 @@ public class ClientTerminalTests
         Assert.Equal("/Servis", landing.Headers.Location?.OriginalString);
         client.DefaultRequestHeaders.Add("Cookie", landing.Headers.GetValues("Set-Cookie").Select(c => c.Split(';')[0]));
 
+        Assert.Equal(HttpStatusCode.OK, (await client.GetAsync("/Servis")).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await client.GetAsync("/Servis/Create")).StatusCode);
         Assert.Equal(HttpStatusCode.Forbidden, (await client.GetAsync("/Ayarlar")).StatusCode);
         Assert.Equal(HttpStatusCode.Forbidden, (await client.GetAsync("/ClientRequests")).StatusCode);
         var records = await client.GetStringAsync("/api/client/service-records");
@@ -96,7 +98,7 @@ public class ClientTerminalTests
     }
 
     [Fact]
-    public async Task SatisTerminal_LandsOnCihazUrun_ByHeaders()
+    public async Task SatisTerminal_LandsOnCihazUrun_ReachesSales_ByHeaders()
     {
         using var factory = new ServerFactory();
         var client = Terminal(factory, "Satis");
@@ -104,6 +106,8 @@ public class ClientTerminalTests
         client.DefaultRequestHeaders.Add("X-Request-Code", "t-Satis");
 
         Assert.Equal("/CihazUrun", (await client.GetAsync("/")).Headers.Location?.OriginalString);
+        Assert.Equal(HttpStatusCode.OK, (await client.GetAsync("/CihazUrun")).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await client.GetAsync("/Satis")).StatusCode);
         Assert.Equal(HttpStatusCode.Forbidden, (await client.GetAsync("/ClientRequests")).StatusCode);
     }
 
