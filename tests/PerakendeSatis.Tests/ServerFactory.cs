@@ -12,7 +12,7 @@ public sealed class ServerFactory : WebApplicationFactory<Program>
 {
     public string Root { get; } = Directory.CreateTempSubdirectory("perakende-test-").FullName;
 
-    /// <summary>The market feed the server connects to; by default a closed loopback port, so no test reaches the outside feed.</summary>
+    /// <summary>The market feed the server connects to; by default a closed loopback port, so no test reaches the outside feed (nor the licence panel).</summary>
     public string FeedUrl { get; init; } = "ws://127.0.0.1:9/socket.io/?EIO=4&transport=websocket";
 
     /// <summary>Unless told otherwise, the fresh database's restore choice is already made (skipped), so pages open.</summary>
@@ -21,7 +21,7 @@ public sealed class ServerFactory : WebApplicationFactory<Program>
         if (restoreChoiceMade) new CloudRestoreLocalState(Root, freshDatabase: true).Change(s => s with { ChoiceHandled = true });
     }
 
-    protected override void ConfigureWebHost(IWebHostBuilder builder) => builder.UseContentRoot(Root).UseSetting("HaremMarket:FeedUrl", FeedUrl);
+    protected override void ConfigureWebHost(IWebHostBuilder builder) => builder.UseContentRoot(Root).UseSetting("HaremMarket:FeedUrl", FeedUrl).UseSetting("CloudBackup:PanelBaseUrl", "http://127.0.0.1:9");
 
     public void WithDb(Action<AppDbContext> action)
     {
