@@ -12,10 +12,10 @@ namespace PerakendeSatis.Controllers;
 [Route("api/relay")]
 public sealed class RelayController : ControllerBase
 {
-    private const string TerminalCodeQueryName = "__terminalCode";
-    private const string RequestCodeQueryName = "__requestCode";
-    private const string TerminalCodeCookieName = "PerakendeTerminalCode";
-    private const string RequestCodeCookieName = "PerakendeRequestCode";
+    internal const string TerminalCodeQueryName = "__terminalCode";
+    internal const string RequestCodeQueryName = "__requestCode";
+    internal const string TerminalCodeCookieName = "PerakendeTerminalCode";
+    internal const string RequestCodeCookieName = "PerakendeRequestCode";
     private const string SupportModeHeaderName = "X-Perakende-Support-Mode";
     private const string SupportCenterIdHeaderName = "X-Perakende-Support-CenterId";
     private const string SupportRequestIdHeaderName = "X-Perakende-Support-RequestId";
@@ -280,7 +280,7 @@ public sealed class RelayController : ControllerBase
         }
     }
 
-    private static string? ResolveTerminalAccessValue(HttpRequest request, string headerName, string queryName, string cookieName)
+    internal static string? ResolveTerminalAccessValue(HttpRequest request, string headerName, string queryName, string cookieName)
     {
         if (request.Headers.TryGetValue(headerName, out var headerValue) && !string.IsNullOrWhiteSpace(headerValue.ToString()))
         {

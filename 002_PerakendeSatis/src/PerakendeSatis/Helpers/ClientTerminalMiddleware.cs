@@ -1,5 +1,6 @@
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
+using PerakendeSatis.Controllers;
 using PerakendeSatis.Data;
 
 namespace PerakendeSatis.Helpers;
@@ -10,13 +11,10 @@ namespace PerakendeSatis.Helpers;
 /// </summary>
 public static class ClientTerminalMiddleware
 {
-    private const string TerminalCodeCookieName = "PerakendeTerminalCode";
-    private const string RequestCodeCookieName = "PerakendeRequestCode";
-
     public static async Task InvokeAsync(HttpContext context, RequestDelegate next)
     {
-        var terminalCode = Resolve(context.Request, ClientTerminalAccessHelper.TerminalCodeHeader, "__terminalCode", TerminalCodeCookieName);
-        var requestCode = Resolve(context.Request, ClientTerminalAccessHelper.RequestCodeHeader, "__requestCode", RequestCodeCookieName);
+        var terminalCode = RelayController.ResolveTerminalAccessValue(context.Request, ClientTerminalAccessHelper.TerminalCodeHeader, RelayController.TerminalCodeQueryName, RelayController.TerminalCodeCookieName)?.Trim();
+        var requestCode = RelayController.ResolveTerminalAccessValue(context.Request, ClientTerminalAccessHelper.RequestCodeHeader, RelayController.RequestCodeQueryName, RelayController.RequestCodeCookieName)?.Trim();
         var role = terminalCode is null || requestCode is null
             ? null
             : await context.RequestServices.GetRequiredService<AppDbContext>().BekleyenClientTalepleri.AsNoTracking()
@@ -32,8 +30,8 @@ public static class ClientTerminalMiddleware
         context.Items[ClientTerminalAccessHelper.TerminalRoleItemKey] = role;
         // A terminal's page carries the codes only on its start address; the cookies keep them on its next navigations.
         var cookieOptions = new CookieOptions { HttpOnly = true, IsEssential = true, SameSite = SameSiteMode.Lax, MaxAge = TimeSpan.FromHours(12) };
-        context.Response.Cookies.Append(TerminalCodeCookieName, terminalCode!, cookieOptions);
-        context.Response.Cookies.Append(RequestCodeCookieName, requestCode!, cookieOptions);
+        context.Response.Cookies.Append(RelayController.TerminalCodeCookieName, terminalCode!, cookieOptions);
+        context.Response.Cookies.Append(RelayController.RequestCodeCookieName, requestCode!, cookieOptions);
 
         if (context.Request.Path == "/")
             context.Response.Redirect(ClientTerminalAccessHelper.GetLandingPath(role));
@@ -41,13 +39,5 @@ public static class ClientTerminalMiddleware
             context.Response.StatusCode = StatusCodes.Status403Forbidden;
         else
             await next(context);
-    }
-
-    private static string? Resolve(HttpRequest request, string headerName, string queryName, string cookieName)
-    {
-        var value = request.Headers.TryGetValue(headerName, out var header) && !string.IsNullOrWhiteSpace(header.ToString()) ? header.ToString()
-            : request.Query.TryGetValue(queryName, out var query) && !string.IsNullOrWhiteSpace(query.ToString()) ? query.ToString()
-            : request.Cookies[cookieName];
-        return string.IsNullOrWhiteSpace(value) ? null : value.Trim();
     }
 }
