@@ -6,8 +6,8 @@ using PerakendeSatis.Security;
 using PerakendeSatis.Services;
 
 var builder = WebApplication.CreateBuilder(args);
-// The desktop shell opens http://localhost:7047; LAN terminals reach the same port on the LAN address.
-if (string.IsNullOrEmpty(builder.Configuration["urls"])) builder.WebHost.UseUrls("http://0.0.0.0:7047");
+// The desktop shell opens http://localhost:7047 (IPv6 or IPv4 loopback); LAN terminals reach the same port on the LAN address.
+if (string.IsNullOrEmpty(builder.Configuration["urls"])) builder.WebHost.UseUrls("http://*:7047");
 
 var databasePath = Path.Combine(builder.Environment.ContentRootPath, "perakende.db");
 builder.Services.AddControllersWithViews();

@@ -7,7 +7,8 @@ namespace ParakendeTakip.Tests
     {
         /// <summary>
         /// Starts the built server as the shell's StartServer does (stdin redirected, PERAKENDE_DESKTOP_CONTROL=1, the
-        /// working folder as its content root), waits for / as InitializeWebViewAsync does, then closes it as OnClosing does.
+        /// working folder as its content root, no address), waits for / as InitializeWebViewAsync does, on the IPv6 loopback that
+        /// Windows tries first for localhost and on the IPv4 one, then closes it as OnClosing does.
         /// The exit code the server sets before it stops (73 after a cloud restore, which needs panel approval) is stood for
         /// by the StartupHook below, set before the program's Main: it must come out of app.Run() unchanged.
         /// </summary>
@@ -17,10 +18,9 @@ namespace ParakendeTakip.Tests
             var repo = AppContext.BaseDirectory;
             while (!Directory.Exists(Path.Combine(repo, "002_PerakendeSatis"))) repo = Path.GetDirectoryName(repo)!;
             var configuration = typeof(ServerProcessTests).Assembly.GetCustomAttribute<AssemblyConfigurationAttribute>()!.Configuration;
-            var prefix = LocalHttp.FreePrefix();
             var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
             {
-                ArgumentList = { Path.Combine(repo, "002_PerakendeSatis", "src", "bin", configuration, "net10.0", "PerakendeSatis.dll"), "--urls", prefix.TrimEnd('/') },
+                ArgumentList = { Path.Combine(repo, "002_PerakendeSatis", "src", "bin", configuration, "net10.0", "PerakendeSatis.dll") },
                 WorkingDirectory = Directory.CreateTempSubdirectory("perakende-server-").FullName,
                 UseShellExecute = false,
                 RedirectStandardInput = true
@@ -30,7 +30,7 @@ namespace ParakendeTakip.Tests
             using var server = Process.Start(start)!;
             try
             {
-                using var client = LocalHttp.Client(prefix);
+                using var client = LocalHttp.Client("http://[::1]:7047/");
                 HttpResponseMessage? page = null;
                 for (int i = 0; i < 60 && page == null; i++)
                 {
@@ -41,6 +41,7 @@ namespace ParakendeTakip.Tests
                 // A fresh database: the shell's first page is the cloud-restore start screen.
                 Assert.True(page!.IsSuccessStatusCode);
                 Assert.Equal("/CloudRestore/Startup", page.RequestMessage!.RequestUri!.AbsolutePath);
+                Assert.True((await LocalHttp.Client("http://127.0.0.1:7047/").GetAsync("/")).IsSuccessStatusCode);
                 await server.StandardInput.WriteLineAsync("shutdown");
                 using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
                 await server.WaitForExitAsync(timeout.Token);

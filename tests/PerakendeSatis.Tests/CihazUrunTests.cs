@@ -1,4 +1,5 @@
 using System.Net;
+using System.Text.RegularExpressions;
 using PerakendeSatis.Models;
 
 namespace PerakendeSatis.Tests;
@@ -42,20 +43,23 @@ public class CihazUrunTests
     public async Task Create_AddsProductWithFirstStockUnit_ImeiNot15DigitsRefused()
     {
         using var factory = new ServerFactory();
+        factory.InTurkish();
         var client = factory.CreateClient();
-        KeyValuePair<string, string>[] Form(string imei) =>
+        KeyValuePair<string, string>[] Form(string imei, string alis) =>
             [F("UrunAdi", "Galaxy A15"), F("Marka", "Samsung"), F("Model", "A15"), F("Kategori", "0"), F("CihazDurumu", "0"), F("SatisFiyati", "7500"), F("AktifMi", "true"),
-             F("KimdenAlindiAdSoyad", "Ayse Kaya"), F("Stok.IMEI1", imei), F("Stok.IMEI2", "356789012345671"), F("Stok.SeriNo", "SN1"), F("Stok.AlisFiyati", "6000"), F("Stok.Tedarikci", "Toptanci"), F("Stok.CihazSatisTipi", "Sifir")];
+             F("KimdenAlindiAdSoyad", "Ayse Kaya"), F("Stok.IMEI1", imei), F("Stok.IMEI2", "356789012345671"), F("Stok.SeriNo", "SN1"), F("Stok.AlisFiyati", alis), F("Stok.Tedarikci", "Toptanci"), F("Stok.CihazSatisTipi", "Sifir")];
 
-        var refused = await client.PostFormAsync("/CihazUrun/Create", "/CihazUrun/Create", Form("35678901234567"));
-        Assert.Contains("IMEI1 sadece 15 haneli sayi olmalidir.", WebUtility.HtmlDecode(await refused.Content.ReadAsStringAsync()));
+        var refused = WebUtility.HtmlDecode(await (await client.PostFormAsync("/CihazUrun/Create", "/CihazUrun/Create", Form("35678901234567", "6000,50"))).Content.ReadAsStringAsync());
+        Assert.Contains("IMEI1 sadece 15 haneli sayi olmalidir.", refused);
         Assert.Equal(0, factory.Query(db => db.CihazUrunleri.Count()));
 
-        var res = await client.PostFormAsync("/CihazUrun/Create", "/CihazUrun/Create", Form("356789012345670"));
+        // The refused form re-shows the price as the user sends it again.
+        var alis = Regex.Match(refused, "name=\"Stok.AlisFiyati\" value=\"([^\"]*)\"").Groups[1].Value;
+        var res = await client.PostFormAsync("/CihazUrun/Create", "/CihazUrun/Create", Form("356789012345670", alis));
         Assert.Contains("356789012345670", await res.Content.ReadAsStringAsync());
         var urun = factory.Query(db => db.CihazUrunleri.Select(x => new { x.UrunAdi, x.AktifMi, x.KimdenAlindiAdSoyad, Stok = x.Stoklar.Single() }).Single());
         Assert.Equal(("Galaxy A15", true, "Ayse Kaya"), (urun.UrunAdi, urun.AktifMi, urun.KimdenAlindiAdSoyad));
-        Assert.Equal(("356789012345671", "SN1", 6000m, "Toptanci", CihazStokDurumu.Stokta), (urun.Stok.IMEI2, urun.Stok.SeriNo, urun.Stok.AlisFiyati, urun.Stok.Tedarikci, urun.Stok.StokDurumu));
+        Assert.Equal(("356789012345671", "SN1", 6000.50m, "Toptanci", CihazStokDurumu.Stokta), (urun.Stok.IMEI2, urun.Stok.SeriNo, urun.Stok.AlisFiyati, urun.Stok.Tedarikci, urun.Stok.StokDurumu));
     }
 
     [Fact]
@@ -67,8 +71,9 @@ public class CihazUrunTests
         var client = factory.CreateClient();
 
         Assert.Contains("value=\"Telefon A\"", await client.GetStringAsync($"/CihazUrun/Edit/{urun.Id}"));
-        await client.PostFormAsync($"/CihazUrun/Edit/{urun.Id}", $"/CihazUrun/Edit/{urun.Id}",
+        var list = await client.PostFormAsync($"/CihazUrun/Edit/{urun.Id}", $"/CihazUrun/Edit/{urun.Id}",
             [F("UrunAdi", "Telefon Z"), F("Marka", "M"), F("Model", "Z"), F("Kategori", "0"), F("CihazDurumu", "0"), F("SatisFiyati", "650"), F("AktifMi", "false")]);
+        Assert.Single(Regex.Matches(await list.Content.ReadAsStringAsync(), "Cihaz urunu guncellendi."));
 
         var saved = factory.Query(db => db.CihazUrunleri.Single());
         Assert.Equal(("Telefon Z", 650m, false), (saved.UrunAdi, saved.SatisFiyati, saved.AktifMi));

@@ -118,6 +118,7 @@ public class MobileTests
             }));
 
         var page = await (await shop.CreateClient().PostFormAsync("/Ayarlar", "/Ayarlar/MobilErisimPairingKoduOlustur", [])).Content.ReadAsStringAsync();
+        Assert.Contains("<br />Gecerlilik: ", page);
         var remoteCode = Regex.Match(page, "Uzak Eslestirme Kodu:</strong>\\s*<span class=\"fs-5 ms-2\">(\\w+)</span>").Groups[1].Value;
         var phone = registry.CreateClient(new WebApplicationFactoryClientOptions { HandleCookies = false });
         var resolved = await phone.GetFromJsonAsync<JsonElement>($"/api/pairing/resolve/{remoteCode}");

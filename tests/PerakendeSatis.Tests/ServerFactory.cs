@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
@@ -22,6 +23,13 @@ public sealed class ServerFactory : WebApplicationFactory<Program>
     }
 
     protected override void ConfigureWebHost(IWebHostBuilder builder) => builder.UseContentRoot(Root).UseSetting("HaremMarket:FeedUrl", FeedUrl).UseSetting("CloudBackup:PanelBaseUrl", "http://127.0.0.1:9");
+
+    /// <summary>Serves the calling test's requests in Turkish regional format, as on a shop PC: the culture flows from the test to the server (call it before CreateClient).</summary>
+    public void InTurkish()
+    {
+        Server.PreserveExecutionContext = true;
+        CultureInfo.CurrentCulture = new CultureInfo("tr-TR");
+    }
 
     public void WithDb(Action<AppDbContext> action)
     {

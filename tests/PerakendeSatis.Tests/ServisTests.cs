@@ -69,6 +69,7 @@ public class ServisTests
     public async Task Workflow_Search_Status_Operations_Delivery_Receipt_Details_Photos_Delete()
     {
         using var factory = new ServerFactory();
+        factory.InTurkish();
         var client = factory.CreateClient();
         var id = AddService(factory);
         var other = AddService(factory);
@@ -83,14 +84,16 @@ public class ServisTests
         Assert.Contains("Gecersiz servis durumu secildi.", await (await Post("/Servis/DurumGuncelle", "id", $"{id}", "yeniDurum", "Teslim Edildi")).Content.ReadAsStringAsync());
         Assert.Equal("Onarimda", factory.Query(db => db.Servisler.Find(id)!.Durum));
 
-        await Post("/Servis/IslemEkle", "servisId", $"{id}", "aciklama", "Ekran degisimi", "ucret", "400");
+        await Post("/Servis/IslemEkle", "servisId", $"{id}", "aciklama", "Ekran degisimi", "ucret", "400,50");
         await Post("/Servis/IslemEkle", "servisId", $"{id}", "aciklama", "Temizlik", "ucret", "150");
-        Assert.Contains("Temizlik", await client.GetStringAsync($"/Servis/Islemler/{id}"));
+        var islemler = await client.GetStringAsync($"/Servis/Islemler/{id}");
+        Assert.Contains("Temizlik", islemler);
+        Assert.Contains("<input type=\"text\" name=\"ucret\"", islemler); // a number field would post "400.50" whatever the server's format
         var temizlik = factory.Query(db => db.ServisIslemleri.Single(x => x.Aciklama == "Temizlik").Id);
         Assert.Contains($"islemleriAc({id});", await (await Post($"/Servis/IslemSil/{temizlik}")).Content.ReadAsStringAsync());
         await Post($"/Servis/DurumHazir/{id}");
         var hazir = factory.Query(db => db.Servisler.Find(id)!);
-        Assert.Equal(("Hazir", 400m), (hazir.Durum, hazir.ToplamUcret));
+        Assert.Equal(("Hazir", 400.50m), (hazir.Durum, hazir.ToplamUcret));
 
         Assert.True((await Post("/Servis/FotografEkle", "servisId", $"{id}", "asama", "Bitis", "image", Jpeg)).IsSuccessStatusCode);
         var foto = factory.Query(db => db.ServisFotograflari.Single().Id);
@@ -98,7 +101,7 @@ public class ServisTests
 
         await Post("/Servis/DurumTeslim", "id", $"{id}", "odemeTipi", "Nakit", "teslimTipi", "Kendisi");
         var satis = factory.Query(db => db.Satislar.Single());
-        Assert.Equal(("Servis", id, "Nakit", 400m), (satis.Kaynak, satis.ServisId, satis.OdemeTipi, satis.Toplam));
+        Assert.Equal(("Servis", id, "Nakit", 400.50m), (satis.Kaynak, satis.ServisId, satis.OdemeTipi, satis.Toplam));
         Assert.Contains("Ekran degisimi", await client.GetStringAsync($"/Servis/Fis/{id}"));
         var detay = await client.GetStringAsync($"/Servis/Detay/{id}");
         Assert.Contains($"src=\"/Servis/Fotograf/{foto}\"", detay);

@@ -439,7 +439,7 @@ namespace PerakendeSatis.Controllers
             }
 
             DateTime? expiresAtUtc = null;
-            var expiresAt = TempData["RemotePairingExpiresAtUtc"] as string;
+            var expiresAt = (TempData["RemotePairingExpiresAtUtc"] as DateTime?)?.ToString("O");
             if (DateTime.TryParse(expiresAt, out var parsed))
             {
                 expiresAtUtc = parsed;
