@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
@@ -6,6 +7,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.AspNetCore.TestHost;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
@@ -103,6 +105,14 @@ public class AyarlarTests
         Assert.Contains("Veritabani geri yuklendi.", await UploadAsync(withFile: true));
         Assert.Equal("Şarj Aleti", factory.Query(db => db.Urunler.Single().Ad));
         Assert.Contains("Geri yuklemek icin bir yedek dosyasi secin.", await UploadAsync(withFile: false));
+
+        // A backup archive restores its photos; a file it holds besides them and the database stays out of the content root.
+        var zip = new MemoryStream();
+        using (var archive = new ZipArchive(zip, ZipArchiveMode.Create, leaveOpen: true)) { archive.CreateEntry("ServisFotograflari/1/kabul.jpg"); archive.CreateEntry("appsettings.json"); }
+        zip.Position = 0;
+        using (var scope = factory.Services.CreateScope()) scope.ServiceProvider.GetRequiredService<DatabaseBackupService>().RestoreBackup(zip);
+        Assert.True(File.Exists(Path.Combine(factory.Root, "ServisFotograflari", "1", "kabul.jpg")));
+        Assert.False(File.Exists(Path.Combine(factory.Root, "appsettings.json")));
     }
 
     [Fact]
@@ -172,6 +182,10 @@ public class AyarlarTests
         Assert.Matches("^\\d{6}$", first);
         Assert.NotEqual(first, Code(renewed));
         Assert.Contains("Pairing registry devre disi.", await (await client.PostFormAsync("/Ayarlar", "/Ayarlar/MobilErisimPairingKoduOlustur", [])).Content.ReadAsStringAsync());
+        // A registry answering with no JSON (here an empty 404) gives a failed code on the page, not an error page.
+        using (var unreadable = factory.WithWebHostBuilder(builder => builder.UseSetting("PairingRegistry:IsEnabled", "true").UseSetting("PairingRegistry:RegistryBaseUrl", "http://127.0.0.1:7109/yok/")
+            .ConfigureTestServices(services => services.AddHttpClient("PairingRegistryClientService").ConfigurePrimaryHttpMessageHandler(() => factory.Server.CreateHandler()))))
+            Assert.Equal(HttpStatusCode.OK, (await unreadable.CreateClient().PostFormAsync("/Ayarlar", "/Ayarlar/MobilErisimPairingKoduOlustur", [])).StatusCode);
 
         var access = factory.Services.GetRequiredService<MobileAccessService>();
         Assert.False(access.PairDevice(first, "telefon-1", "Kasa Telefonu", "app").IsSuccess);

@@ -1,3 +1,4 @@
+using Microsoft.EntityFrameworkCore;
 using PerakendeSatis.Models;
 
 namespace PerakendeSatis.Tests;
@@ -27,6 +28,21 @@ public class HomeTests
         Assert.Contains("Deneme Telefon", page);
         Assert.Contains("₺ 300", page);
         Assert.Contains("Galaxy A55", page);
+    }
+
+    [Fact]
+    public async Task ExistingDatabaseWithMigrationHistory_GetsTheSaleCancellationColumnsAtStart()
+    {
+        using var factory = new ServerFactory();
+        // A database of the earlier version: its history lists the migrations before the sale cancellation ones.
+        factory.WithDb(db => db.Database.ExecuteSqlRaw(
+            "ALTER TABLE Satislar DROP COLUMN IptalMi; ALTER TABLE Satislar DROP COLUMN IptalTarihi; ALTER TABLE Satislar DROP COLUMN IptalAciklama;" +
+            "ALTER TABLE CihazSatislari DROP COLUMN IptalMi; ALTER TABLE CihazSatislari DROP COLUMN IptalTarihi; ALTER TABLE CihazSatislari DROP COLUMN IptalAciklama;" +
+            "CREATE TABLE __EFMigrationsHistory(MigrationId TEXT NOT NULL PRIMARY KEY, ProductVersion TEXT NOT NULL); INSERT INTO __EFMigrationsHistory VALUES" +
+            " ('20261010202500_ServisTeslimOdemeTipi', '10.0.0'), ('20261011003000_ServisFotograflari', '10.0.0'), ('20261011010000_ServisFotoAktarimOnaylari', '10.0.0');"));
+
+        using var upgraded = factory.WithWebHostBuilder(_ => { });
+        Assert.Contains("₺ 0", await upgraded.CreateClient().GetStringAsync("/"));
     }
 
     [Fact]

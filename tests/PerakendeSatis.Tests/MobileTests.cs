@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.RegularExpressions;
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.AspNetCore.TestHost;
 using Microsoft.Extensions.DependencyInjection;
@@ -128,5 +129,22 @@ public class MobileTests
         await UseTokenAsync(phone, await PairAsync(phone, $"{relay}/api/remote", remoteCode));
         Assert.Contains("Remote: ", await phone.GetStringAsync($"{relay}/api/remote/dashboard"));
         Assert.Contains("<base href=\"/api/relay/dukkan-1/\">", await phone.GetStringAsync($"{relay}/"));
+
+        // A terminal's codes, sent once through the relay, are kept for that terminal's address alone.
+        using (var scope = shop.Services.CreateScope())
+        {
+            var db = scope.ServiceProvider.GetRequiredService<PerakendeSatis.Data.AppDbContext>();
+            db.BekleyenClientTalepleri.Add(new PerakendeSatis.Models.BekleyenClientTalep { RequestCode = "t-1", ClientName = "Kasa", MachineName = "PC-1", Status = "Onaylandi", ApprovedRole = "Satis" });
+            db.SaveChanges();
+        }
+        Task<HttpContext> Through(string address, string query) => registry.Server.SendAsync(c =>
+        {
+            c.Request.Path = "/api/relay/dukkan-1/CihazUrun";
+            c.Request.QueryString = new QueryString(query);
+            c.Connection.RemoteIpAddress = IPAddress.Parse(address);
+        });
+        Assert.Contains("PerakendeTerminalCode=PC-1", (await Through("10.0.0.1", "?__terminalCode=PC-1&__requestCode=t-1")).Response.Headers.SetCookie.ToString());
+        Assert.Contains("PerakendeTerminalCode=PC-1", (await Through("10.0.0.1", "")).Response.Headers.SetCookie.ToString());
+        Assert.DoesNotContain("PerakendeTerminalCode", (await Through("10.0.0.2", "")).Response.Headers.SetCookie.ToString());
     }
 }

@@ -125,17 +125,21 @@ public class SatisGiderRaporTests
 
         await client.PostFormAsync("/Gider/Create", "/Gider/Create", new[] { F("Kategori", "Kira"), F("Aciklama", "Aralik"), F("TutarInput", "1000") });
         await client.PostFormAsync("/Gider/Create", "/Gider/Create", new[] { F("Kategori", "__yeni__"), F("YeniKategori", "Temizlik"), F("TutarInput", "200,50 TL") });
+        await client.PostFormAsync("/Gider/Create", "/Gider/Create", new[] { F("Kategori", "Kira"), F("TutarInput", "12.50") });
         var blank = await client.PostFormAsync("/Gider/Create", "/Gider/Create", new[] { F("Kategori", "Kira"), F("TutarInput", " ") });
 
         Assert.Contains("Tutari ornek olarak 200,50", await blank.Content.ReadAsStringAsync());
         var giderler = factory.Query(db => db.Giderler.OrderBy(x => x.Id).ToList());
-        Assert.Equal(new[] { ("Kira", 1000m, "Aralik"), ("Temizlik", 200.50m, "-") }, giderler.Select(x => (x.Kategori, x.Tutar, x.Aciklama)));
-        Assert.Contains($"{1200.50m:N2} ₺", await Page(client, "/Gider"));
+        Assert.Equal(new[] { ("Kira", 1000m, "Aralik"), ("Temizlik", 200.50m, "-"), ("Kira", 12.50m, "-") }, giderler.Select(x => (x.Kategori, x.Tutar, x.Aciklama)));
+        Assert.Contains($"{1213m:N2} ₺", await Page(client, "/Gider"));
         Assert.Contains("Temizlik", await Page(client, "/Gider/Create"));
 
+        // A plain link (GET) deletes nothing; the list's Sil button posts its form.
         await client.GetAsync($"/Gider/Delete/{giderler[0].Id}");
-        Assert.Contains($"{200.50m:N2} ₺", await Page(client, "/Gider"));
-        Assert.Equal(1, factory.Query(db => db.Giderler.Count()));
+        Assert.Equal(3, factory.Query(db => db.Giderler.Count()));
+        await client.PostFormAsync("/Gider", $"/Gider/Delete/{giderler[0].Id}", []);
+        Assert.Contains($"{213m:N2} ₺", await Page(client, "/Gider"));
+        Assert.Equal(2, factory.Query(db => db.Giderler.Count()));
     }
 
     [Fact]

@@ -200,10 +200,16 @@ public class ServisTests
             await client.PostFormAsync("/Servis", "/Servis/DurumTeslim", Fields("id", $"{id}", "odemeTipi", odeme, "teslimTipi", "Kendisi"));
         }
 
+        // On account needs a linked current account: without one the delivery is refused and nothing is booked.
+        var cariSiz = AddService(factory, toplam: 100);
+        Assert.Contains("Cari hesaba teslim icin servis kaydina bir cari baglanmalidir.", await (await client.PostFormAsync("/Servis", "/Servis/DurumTeslim",
+            Fields("id", $"{cariSiz}", "odemeTipi", "Cari", "teslimTipi", "Kendisi"))).Content.ReadAsStringAsync());
+        Assert.Equal("Beklemede", factory.Query(db => db.Servisler.Find(cariSiz)!.Durum));
+
         Assert.Equal(new[] { "Nakit", "Kart", "Havale", "Nakit" }, factory.Query(db => db.Satislar.OrderBy(x => x.Id).Select(x => x.OdemeTipi).ToArray()));
         var hareket = factory.Query(db => db.CariHareketler.Single());
         Assert.Equal((cari.Id, CariIslemTuru.ServisBorc, 100m, "SRV-000005"), (hareket.CariId, hareket.IslemTuru, hareket.Tutar, hareket.EvrakNo));
-        Assert.Equal(new[] { "Nakit", "Kart", "Havale", "Nakit", "Cari" }, factory.Query(db => db.Servisler.OrderBy(x => x.Id).Select(x => x.TeslimOdemeTipi!).ToArray()));
+        Assert.Equal(new[] { "Nakit", "Kart", "Havale", "Nakit", "Cari", null }, factory.Query(db => db.Servisler.OrderBy(x => x.Id).Select(x => x.TeslimOdemeTipi).ToArray()));
     }
 
     [Fact]

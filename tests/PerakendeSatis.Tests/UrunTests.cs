@@ -22,6 +22,10 @@ public class UrunTests
         var found = await client.GetStringAsync("/Urun?q=222");
         Assert.Contains("SARJ KABLOSU", found);
         Assert.DoesNotContain("KILIF", found);
+
+        // With the card view chosen, the list opened directly (no referer) still ends on the page.
+        Assert.Contains("KILIF", await client.GetStringAsync("/Urun?kartlar=1"));
+        Assert.Contains("KILIF", await client.GetStringAsync("/Urun"));
     }
 
     [Fact]

@@ -25,7 +25,7 @@ public static class DroidCamLauncher
         // background.
         Process.Start(new ProcessStartInfo { FileName = executable, WorkingDirectory = Path.GetDirectoryName(executable),
             Arguments = !configure && Path.GetFileName(executable).Equals("droidcam.exe", StringComparison.OrdinalIgnoreCase) ? "--minimize-to-tray" : "",
-            UseShellExecute = false, CreateNoWindow = !configure, WindowStyle = configure ? ProcessWindowStyle.Normal : ProcessWindowStyle.Hidden });
+            UseShellExecute = false, CreateNoWindow = !configure, WindowStyle = configure ? ProcessWindowStyle.Normal : ProcessWindowStyle.Hidden })?.Dispose();
         return configure ? "Telefon baglantisini bir kez tanimlayin." : "DroidCam arka planda baslatildi.";
     }
 

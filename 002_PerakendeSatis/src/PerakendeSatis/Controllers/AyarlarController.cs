@@ -440,7 +440,7 @@ namespace PerakendeSatis.Controllers
 
             DateTime? expiresAtUtc = null;
             var expiresAt = (TempData["RemotePairingExpiresAtUtc"] as DateTime?)?.ToString("O");
-            if (DateTime.TryParse(expiresAt, out var parsed))
+            if (DateTime.TryParse(expiresAt, null, System.Globalization.DateTimeStyles.RoundtripKind, out var parsed))
             {
                 expiresAtUtc = parsed;
             }

@@ -1182,7 +1182,7 @@ public class CariHesaplarController : Controller
     {
         try
         {
-            using var connection = _context.Database.GetDbConnection();
+            var connection = _context.Database.GetDbConnection();
             // The connection is closed again only if it was opened here, so an already open
             // connection is left as it was found.
             var openedHere = connection.State != ConnectionState.Open;

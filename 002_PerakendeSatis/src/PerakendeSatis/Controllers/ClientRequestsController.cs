@@ -26,7 +26,7 @@ namespace PerakendeSatis.Controllers
                 .OrderByDescending(x => x.RequestedAt)
                 .AsQueryable();
 
-            if (normalizedFilter == "bekleyen")
+            if (normalizedFilter != "tum")
             {
                 query = query.Where(x => x.Status == "Bekliyor");
             }

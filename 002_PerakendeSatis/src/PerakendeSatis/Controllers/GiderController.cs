@@ -76,6 +76,8 @@ namespace PerakendeSatis.Controllers
             return RedirectToAction("Index");
         }
 
+        [HttpPost]
+        [ValidateAntiForgeryToken]
         public IActionResult Delete(int id)
         {
             var gider = _context.Giderler.Find(id);
@@ -140,7 +142,9 @@ namespace PerakendeSatis.Controllers
 
             var tr = System.Globalization.CultureInfo.GetCultureInfo("tr-TR");
 
-            if (decimal.TryParse(normalized, System.Globalization.NumberStyles.Number | System.Globalization.NumberStyles.AllowCurrencySymbol, tr, out tutar))
+            // A dot followed by one or two final digits is a decimal point, never a Turkish thousands separator.
+            if (!System.Text.RegularExpressions.Regex.IsMatch(normalized, @"\.\d{1,2}$") &&
+                decimal.TryParse(normalized, System.Globalization.NumberStyles.Number | System.Globalization.NumberStyles.AllowCurrencySymbol, tr, out tutar))
             {
                 return true;
             }

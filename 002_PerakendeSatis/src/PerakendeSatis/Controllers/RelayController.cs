@@ -247,6 +247,8 @@ public sealed class RelayController : ControllerBase
     {
         var terminalCode = ResolveTerminalAccessValue(request, "X-Terminal-Code", TerminalCodeQueryName, TerminalCodeCookieName);
         var requestCode = ResolveTerminalAccessValue(request, "X-Request-Code", RequestCodeQueryName, RequestCodeCookieName);
+        // Remembered codes belong to the client address that sent them, so no other caller of this center gets them.
+        var accessKey = centerId.Trim() + "|" + request.HttpContext.Connection.RemoteIpAddress;
 
         if (!string.IsNullOrWhiteSpace(terminalCode))
         {
@@ -267,13 +269,13 @@ public sealed class RelayController : ControllerBase
                 var resolvedRequestCode = requestValues.FirstOrDefault();
                 if (!string.IsNullOrEmpty(resolvedRequestCode))
                 {
-                    RememberTerminalAccess(centerId, resolvedTerminalCode, resolvedRequestCode);
+                    RememberTerminalAccess(accessKey, resolvedTerminalCode, resolvedRequestCode);
                     return;
                 }
             }
         }
 
-        if (TryResolveRememberedTerminalAccess(centerId, out var rememberedAccess))
+        if (TryResolveRememberedTerminalAccess(accessKey, out var rememberedAccess))
         {
             headers["X-Terminal-Code"] = [rememberedAccess.TerminalCode];
             headers["X-Request-Code"] = [rememberedAccess.RequestCode];
@@ -549,13 +551,13 @@ public sealed class RelayController : ControllerBase
 
         html = Regex.Replace(
             html,
-            "fetch\\(\\s*(['\"`])/(?!api/relay(?:/|$))",
+            "fetch\\(\\s*(['\"`])/(?!/|api/relay(?:/|$))",
             match => $"fetch({match.Groups[1].Value}{relayPrefix}/",
             RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
         html = Regex.Replace(
             html,
-            "=\\s*(['\"`])/(?!api/relay(?:/|$))",
+            "(?<![=!<>])=\\s*(['\"`])/(?!/|api/relay(?:/|$))",
             match => $"= {match.Groups[1].Value}{relayPrefix}/",
             RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
@@ -566,7 +568,7 @@ public sealed class RelayController : ControllerBase
     {
         return Regex.Replace(
             html,
-            $@"\b{Regex.Escape(attributeName)}\s*=\s*([""'])/(?!api/relay(?:/|$))",
+            $@"\b{Regex.Escape(attributeName)}\s*=\s*([""'])/(?!/|api/relay(?:/|$))",
             match => $"{attributeName}={match.Groups[1].Value}{relayPrefix}/",
             RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
     }

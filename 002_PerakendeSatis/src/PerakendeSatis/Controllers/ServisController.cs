@@ -505,6 +505,11 @@ namespace PerakendeSatis.Controllers
             var teslimOdemeTipi = NormalizeServisTeslimOdemeTipi(odemeTipi);
             servis.TeslimOdemeTipi = teslimOdemeTipi;
             var cariTahsilat = string.Equals(teslimOdemeTipi, "Cari", StringComparison.OrdinalIgnoreCase) && servis.CariId.HasValue;
+            if (teslimOdemeTipi == "Cari" && !cariTahsilat)
+            {
+                TempData["error"] = "Cari hesaba teslim icin servis kaydina bir cari baglanmalidir.";
+                return RedirectToAction("Index");
+            }
 
             if (servis.ToplamUcret > 0)
             {

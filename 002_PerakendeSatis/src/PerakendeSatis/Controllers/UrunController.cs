@@ -32,7 +32,7 @@ namespace PerakendeSatis.Controllers
                 return RedirectToAction(nameof(Index), new { q = q, sayfa = sayfa });
             }
 
-            if (Request.Cookies["urun_gorunum"] == "ikarge" && Request.Headers["Referer"].ToString().Contains("/Urun") == false) {
+            if (Request.Cookies["urun_gorunum"] == "ikarge" && Request.Headers["Referer"].ToString().Contains("/Urun") == false && Request.Query.Count == 0) {
                 return RedirectToAction(nameof(Index), new { q = q, sayfa = sayfa, kartlar = 1 });
             } else if (Request.Cookies["urun_gorunum"] == "tablo" && Request.Headers["Referer"].ToString().Contains("/Urun") == false && Request.Query.Count == 0) {
                 ViewBag.ForceTable = true;

@@ -44,9 +44,10 @@ namespace PerakendeSatis.Helpers
             }
 
             var pathValue = path.Value ?? string.Empty;
-            // Static-file extensions pass under any path. This runs before route lookup because
-            // such requests may carry no controller or action.
-            if (pathValue.EndsWith(".css", StringComparison.OrdinalIgnoreCase) ||
+            // Static-file extensions pass under any path that no controller action takes: such
+            // requests carry no controller or action.
+            if (context.GetRouteData().Values["controller"] is null && (
+                pathValue.EndsWith(".css", StringComparison.OrdinalIgnoreCase) ||
                 pathValue.EndsWith(".js", StringComparison.OrdinalIgnoreCase) ||
                 pathValue.EndsWith(".map", StringComparison.OrdinalIgnoreCase) ||
                 pathValue.EndsWith(".png", StringComparison.OrdinalIgnoreCase) ||
@@ -55,7 +56,7 @@ namespace PerakendeSatis.Helpers
                 pathValue.EndsWith(".svg", StringComparison.OrdinalIgnoreCase) ||
                 pathValue.EndsWith(".ico", StringComparison.OrdinalIgnoreCase) ||
                 pathValue.EndsWith(".woff", StringComparison.OrdinalIgnoreCase) ||
-                pathValue.EndsWith(".woff2", StringComparison.OrdinalIgnoreCase))
+                pathValue.EndsWith(".woff2", StringComparison.OrdinalIgnoreCase)))
             {
                 return true;
             }

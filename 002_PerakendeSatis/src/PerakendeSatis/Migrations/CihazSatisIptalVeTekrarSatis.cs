@@ -1,3 +1,4 @@
+using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
 
 #nullable disable
@@ -9,6 +10,8 @@ namespace PerakendeSatis.Migrations
     ///  - CihazStokId unique kisitini kaldirir; index unique olmadan yeniden olusturulur.
     ///  - Iptal sutunlarini ekler; veri kaybi olmadan (ekleme).
     /// </summary>
+    [DbContext(typeof(PerakendeSatis.Data.AppDbContext))]
+    [Migration("20261201000100_CihazSatisIptalVeTekrarSatis")]
     public class CihazSatisIptalVeTekrarSatis : Migration
     {
         /// <inheritdoc />

@@ -1,3 +1,4 @@
+using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
 
 #nullable disable
@@ -7,6 +8,8 @@ namespace PerakendeSatis.Migrations
     /// <summary>
     /// Satislar tablosuna iptal alanlari ekler: IptalMi, IptalTarihi, IptalAciklama.
     /// </summary>
+    [DbContext(typeof(PerakendeSatis.Data.AppDbContext))]
+    [Migration("20261201000000_SatisIptalAlanlari")]
     public class SatisIptalAlanlari : Migration
     {
         /// <inheritdoc />

@@ -77,7 +77,9 @@ public class AppOperationLogService
 
     private IEnumerable<AppOperationLogEntry> ReadEntriesFromFile(string filePath)
     {
-        foreach (var rawLine in File.ReadLines(filePath))
+        // Opened with write sharing, so a request appending to today's file meanwhile neither fails nor makes this fail.
+        using var reader = new StreamReader(new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
+        while (reader.ReadLine() is { } rawLine)
         {
             // Blank lines, such as a trailing newline, are skipped before parsing.
             if (string.IsNullOrWhiteSpace(rawLine))

@@ -62,7 +62,16 @@ public class DatabaseBackupService
                 zipStream.CopyTo(fs);
             }
 
-            ZipFile.ExtractToDirectory(tempZip, _env.ContentRootPath, overwriteFiles: true);
+            // Only what a backup holds is restored: the database and the photos under ServisFotograflari.
+            using var archive = ZipFile.OpenRead(tempZip);
+            var photosDirectory = Path.GetFullPath(Path.Combine(_env.ContentRootPath, "ServisFotograflari")) + Path.DirectorySeparatorChar;
+            foreach (var entry in archive.Entries)
+            {
+                var target = Path.GetFullPath(Path.Combine(_env.ContentRootPath, entry.FullName));
+                if (entry.FullName != "perakende.db" && (!target.StartsWith(photosDirectory, StringComparison.Ordinal) || entry.Name.Length == 0)) continue;
+                Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+                entry.ExtractToFile(target, overwrite: true);
+            }
         }
         catch (Exception ex)
         {

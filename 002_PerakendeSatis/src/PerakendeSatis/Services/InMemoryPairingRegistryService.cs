@@ -222,10 +222,19 @@ namespace PerakendeSatis.Services
 
             if (consume)
             {
-                session.IsConsumed = true;
-                session.MobileDeviceFingerprint = Normalize(mobileDeviceFingerprint);
-                session.MobileDeviceName = Normalize(mobileDeviceName);
-                session.CompletedAtUtc = DateTime.UtcNow;
+                // Checked again under the session's lock, so of two completions at once only one consumes the code.
+                lock (session)
+                {
+                    if (session.IsConsumed)
+                    {
+                        return Fail("Pairing kodu daha once kullanildi.");
+                    }
+
+                    session.IsConsumed = true;
+                    session.MobileDeviceFingerprint = Normalize(mobileDeviceFingerprint);
+                    session.MobileDeviceName = Normalize(mobileDeviceName);
+                    session.CompletedAtUtc = DateTime.UtcNow;
+                }
             }
 
             return new MobilePairingResult

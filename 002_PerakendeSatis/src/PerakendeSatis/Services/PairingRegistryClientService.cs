@@ -167,7 +167,7 @@ public sealed class PairingRegistryClientService : BackgroundService
                 Message = $"Pairing cevabi okunamadi. HTTP {(int)response.StatusCode}"
             };
         }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or InvalidOperationException)
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or InvalidOperationException or System.Text.Json.JsonException)
         {
             UpdateStatus(lastError: ex.Message);
             await WriteLogAsync($"Pairing code olusturma hatasi: {ex.Message}", 503);

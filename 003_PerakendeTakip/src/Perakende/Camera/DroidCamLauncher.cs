@@ -30,7 +30,7 @@ public static class DroidCamLauncher
             UseShellExecute = false,
             CreateNoWindow = !configure,
             WindowStyle = configure ? ProcessWindowStyle.Normal : ProcessWindowStyle.Hidden,
-        });
+        })?.Dispose();
         return configure ? "Telefon baglantisini bir kez tanimlayin." : "DroidCam arka planda baslatildi.";
     }
 
