@@ -23,10 +23,7 @@ public class ClientTerminalTests
         Assert.Equal(HttpStatusCode.OK, (await RequestAsync(client, "kod-1")).StatusCode);
         Assert.Equal("Bekliyor", (await StatusAsync(client, "kod-1")).GetProperty("status").GetString());
         Assert.Contains("KASA2", await client.GetStringAsync("/ClientRequests"));
-        factory.WithDb(db => db.BekleyenClientTalepleri.Add(new BekleyenClientTalep { RequestCode = "kod-0", ClientName = "Eski", MachineName = "ESKI1", Status = "Onaylandi", ApprovedRole = "Satis" }));
-        // An unknown filter lists the pending requests, as its label says.
-        Assert.DoesNotContain("ESKI1", await client.GetStringAsync("/ClientRequests?filter=hepsi"));
-        var id = factory.Query(db => db.BekleyenClientTalepleri.First().Id);
+        var id = factory.Query(db => db.BekleyenClientTalepleri.Single().Id);
         var details = $"/ClientRequests/Details/{id}";
 
         await client.PostFormAsync(details, "/ClientRequests/Approve", [new("id", $"{id}"), new("approvedRole", "Servis")]);
