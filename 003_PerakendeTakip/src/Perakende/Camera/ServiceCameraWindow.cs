@@ -104,6 +104,11 @@ window.addEventListener('pagehide',()=>{generation++;stream?.getTracks().forEach
             browser.CoreWebView2.Navigate(pageUrl);
             return await completion.Task;
         }
+        catch (Exception) when (completion.Task.IsCompleted)
+        {
+            // The window was closed while the browser was still starting, which disposed it.
+            return await completion.Task;
+        }
         finally
         {
             // Runs on every exit, including a failed WebView2 initialisation. Deletion errors are

@@ -86,7 +86,16 @@ public sealed class MainWindowViewModel : ObservableObject
     /// </summary>
     public async Task RestoreOrAutoDiscoverAsync()
     {
-        var saved = await _clientSessionStore.LoadAsync(_backgroundWork.Token);
+        PersistedClientSession? saved;
+        try
+        {
+            saved = await _clientSessionStore.LoadAsync(_backgroundWork.Token);
+        }
+        catch (OperationCanceledException)
+        {
+            return;
+        }
+
         if (saved is not null &&
             saved.MachineName == Environment.MachineName &&
             !string.IsNullOrWhiteSpace(saved.CenterBaseUrl) &&

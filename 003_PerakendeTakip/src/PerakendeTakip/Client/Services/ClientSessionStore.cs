@@ -179,9 +179,10 @@ public sealed class ClientSessionStore
 
             return envelope.Session;
         }
-        catch
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
-            // Unreadable or malformed JSON is handled the same way as a bad MAC.
+            // Unreadable or malformed JSON is handled the same way as a bad MAC. A cancel reaches
+            // the caller and leaves the file.
             await ClearAsync();
             return null;
         }

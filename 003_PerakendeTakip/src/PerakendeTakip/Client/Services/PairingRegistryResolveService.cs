@@ -78,7 +78,7 @@ public sealed class PairingRegistryResolveService
         {
             return Fail("ApiRem erisilemiyor.");
         }
-        catch
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             return Fail("Pairing kodu cozulurken hata olustu.");
         }
