@@ -149,6 +149,8 @@ namespace ParakendeServisDesktop
                         }
                         return;
                     }
+
+                    await Task.Delay(500);
                 }
                 catch
                 {
@@ -254,6 +256,7 @@ namespace ParakendeServisDesktop
         {
             if (_latestUpdateManifest == null) return;
 
+            var downloadedWhileBlocked = false;
             try
             {
                 btnDownloadUpdate.IsEnabled = false;
@@ -296,6 +299,7 @@ namespace ParakendeServisDesktop
                 if (_isStartupBlockedByUpdate)
                 {
                     btnDownloadUpdate.IsEnabled = false;
+                    downloadedWhileBlocked = true;
                     return;
                 }
             }
@@ -305,7 +309,8 @@ namespace ParakendeServisDesktop
             }
             finally
             {
-                btnDownloadUpdate.IsEnabled = true;
+                // A mandatory update that is already downloaded and opened is not offered again.
+                btnDownloadUpdate.IsEnabled = !downloadedWhileBlocked;
             }
         }
         private void BtnExitApp_Click(object sender, RoutedEventArgs e)
@@ -392,7 +397,9 @@ namespace ParakendeServisDesktop
                 }
 
                 _allowClose = true;
-                Close();
+                // Queued, because a window cannot be closed from inside its own Closing handler,
+                // which is where this still runs when nothing above had to be awaited.
+                Dispatcher.BeginInvoke(new Action(Close));
             }
             catch (Exception ex)
             {
