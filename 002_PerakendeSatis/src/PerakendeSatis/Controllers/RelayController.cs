@@ -355,27 +355,27 @@ public sealed class RelayController : ControllerBase
         };
     }
 
-    private static void RememberTerminalAccess(string centerId, string terminalCode, string requestCode)
+    private static void RememberTerminalAccess(string accessKey, string terminalCode, string requestCode)
     {
         lock (TerminalAccessLock)
         {
-            LastTerminalAccessByCenter[centerId.Trim()] = new TerminalAccessSnapshot(
+            LastTerminalAccessByCenter[accessKey.Trim()] = new TerminalAccessSnapshot(
                 terminalCode.Trim(),
                 requestCode.Trim(),
                 DateTimeOffset.UtcNow.AddHours(12));
         }
     }
 
-    private static bool TryResolveRememberedTerminalAccess(string centerId, out TerminalAccessSnapshot snapshot)
+    private static bool TryResolveRememberedTerminalAccess(string accessKey, out TerminalAccessSnapshot snapshot)
     {
         lock (TerminalAccessLock)
         {
-            if (LastTerminalAccessByCenter.TryGetValue(centerId.Trim(), out snapshot) && snapshot.ExpiresAt > DateTimeOffset.UtcNow)
+            if (LastTerminalAccessByCenter.TryGetValue(accessKey.Trim(), out snapshot) && snapshot.ExpiresAt > DateTimeOffset.UtcNow)
             {
                 return true;
             }
 
-            LastTerminalAccessByCenter.Remove(centerId.Trim());
+            LastTerminalAccessByCenter.Remove(accessKey.Trim());
             snapshot = default;
             return false;
         }
