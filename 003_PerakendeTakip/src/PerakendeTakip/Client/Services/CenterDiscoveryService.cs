@@ -37,8 +37,7 @@ public sealed class CenterDiscoveryService
         _hosts = hosts;
         _port = port;
 
-        var handler = new HttpClientHandler();
-        _httpClient = new HttpClient(handler)
+        _httpClient = new HttpClient(new HttpClientHandler())
         {
             Timeout = TimeSpan.FromSeconds(2)
         };

@@ -19,8 +19,7 @@ public sealed class ClientRequestPollingService
 
     public ClientRequestPollingService()
     {
-        var handler = new HttpClientHandler();
-        _httpClient = new HttpClient(handler)
+        _httpClient = new HttpClient(new HttpClientHandler())
         {
             Timeout = TimeSpan.FromSeconds(8)
         };

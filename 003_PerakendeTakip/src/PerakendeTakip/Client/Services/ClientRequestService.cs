@@ -20,8 +20,7 @@ public sealed class ClientRequestService
 
     public ClientRequestService()
     {
-        var handler = new HttpClientHandler();
-        _httpClient = new HttpClient(handler)
+        _httpClient = new HttpClient(new HttpClientHandler())
         {
             Timeout = TimeSpan.FromSeconds(8)
         };

@@ -4,7 +4,6 @@ using System.Text.Json;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Security.Cryptography.X509Certificates;
 using PerakendeTakip.Client.Models;
 
 namespace PerakendeTakip.Client.Services;
@@ -16,9 +15,7 @@ public sealed class ServiceRecordService
 
     public ServiceRecordService()
     {
-        var handler = new HttpClientHandler();
-
-        _httpClient = new HttpClient(handler)
+        _httpClient = new HttpClient(new HttpClientHandler())
         {
             Timeout = TimeSpan.FromSeconds(8)
         };
