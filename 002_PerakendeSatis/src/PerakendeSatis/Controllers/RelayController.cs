@@ -60,7 +60,7 @@ public sealed class RelayController : ControllerBase
         "X-Terminal-Code"
     };
 
-    private static readonly Dictionary<string, TerminalAccessSnapshot> LastTerminalAccessByCenter = new(StringComparer.OrdinalIgnoreCase);
+    private static readonly Dictionary<string, TerminalAccessSnapshot> RememberedTerminalAccess = new(StringComparer.OrdinalIgnoreCase);
     private static readonly object TerminalAccessLock = new();
 
     private readonly InMemoryPairingRegistryService _pairingRegistry;
@@ -359,7 +359,7 @@ public sealed class RelayController : ControllerBase
     {
         lock (TerminalAccessLock)
         {
-            LastTerminalAccessByCenter[accessKey.Trim()] = new TerminalAccessSnapshot(
+            RememberedTerminalAccess[accessKey.Trim()] = new TerminalAccessSnapshot(
                 terminalCode.Trim(),
                 requestCode.Trim(),
                 DateTimeOffset.UtcNow.AddHours(12));
@@ -370,12 +370,12 @@ public sealed class RelayController : ControllerBase
     {
         lock (TerminalAccessLock)
         {
-            if (LastTerminalAccessByCenter.TryGetValue(accessKey.Trim(), out snapshot) && snapshot.ExpiresAt > DateTimeOffset.UtcNow)
+            if (RememberedTerminalAccess.TryGetValue(accessKey.Trim(), out snapshot) && snapshot.ExpiresAt > DateTimeOffset.UtcNow)
             {
                 return true;
             }
 
-            LastTerminalAccessByCenter.Remove(accessKey.Trim());
+            RememberedTerminalAccess.Remove(accessKey.Trim());
             snapshot = default;
             return false;
         }
