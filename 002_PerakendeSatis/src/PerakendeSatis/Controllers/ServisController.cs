@@ -232,7 +232,7 @@ namespace PerakendeSatis.Controllers
             var images = new List<byte[]>();
             try
             {
-                if (kabulFotograflari?.Count > 8) throw new InvalidOperationException("En fazla 8 kabul fotografi eklenebilir.");
+                if (kabulFotograflari?.Count > ServisFotografService.MaxImagesPerStage) throw new InvalidOperationException("En fazla 8 kabul fotografi eklenebilir.");
                 foreach (var image in kabulFotograflari ?? new List<string>()) images.Add(ServisFotografService.DecodeImage(image));
             }
             catch (InvalidOperationException ex) { ModelState.AddModelError(string.Empty, ex.Message); }
