@@ -166,9 +166,9 @@ namespace PerakendeSatis.Controllers
 
             if (ayirici >= 0)
             {
-                var days = new string(cleaned.Substring(0, ayirici).Where(c => char.IsDigit(c) || c == '-').ToArray());
-                var onlus = new string(cleaned.Substring(ayirici + 1).Where(char.IsDigit).ToArray());
-                cleaned = string.IsNullOrEmpty(onlus) ? days : $"{days}.{onlus}";
+                var tamKisim = new string(cleaned.Substring(0, ayirici).Where(c => char.IsDigit(c) || c == '-').ToArray());
+                var ondalik = new string(cleaned.Substring(ayirici + 1).Where(char.IsDigit).ToArray());
+                cleaned = string.IsNullOrEmpty(ondalik) ? tamKisim : $"{tamKisim}.{ondalik}";
             }
             else
             {
