@@ -244,7 +244,7 @@ public class ServisTests
         Assert.True((await client.PostFormAsync("/Servis", "/Servis/FotografEkle", Fields("servisId", $"{id}", "asama", "Kabul", "image", Jpeg))).IsSuccessStatusCode);
 
         var big = new byte[ServisFotografService.MaxImageBytes + 1];
-        (big[0], big[1], big[^2], big[^1]) = ((byte)0xFF, (byte)0xD8, (byte)0xFF, (byte)0xD9);
+        (big[0], big[1], big[^2], big[^1]) = (0xFF, 0xD8, 0xFF, 0xD9);
         Assert.Throws<InvalidOperationException>(() => ServisFotografService.DecodeImage("data:image/jpeg;base64," + Convert.ToBase64String(big)));
         Assert.Throws<InvalidOperationException>(() => ServisFotografService.DecodeImage(Jpeg.Replace("jpeg", "png")));
         Assert.Throws<InvalidOperationException>(() => ServisFotografService.DecodeImage("data:image/jpeg;base64," + Convert.ToBase64String(new byte[] { 0x89, 0x50, 0x4E, 0x47, 0, 0 })));
