@@ -88,12 +88,12 @@ public sealed class HaremMarketService : BackgroundService, IMarketRates
                 while (socket.State == WebSocketState.Open && !stoppingToken.IsCancellationRequested)
                 {
                     string? text;
-                    using (var connectTimeout = CancellationTokenSource.CreateLinkedTokenSource(stoppingToken))
+                    using (var receiveTimeout = CancellationTokenSource.CreateLinkedTokenSource(stoppingToken))
                     {
                         // If no message arrives within 45 s, the receive is cancelled and the
                         // connection is dropped.
-                        connectTimeout.CancelAfter(TimeSpan.FromSeconds(45));
-                        text = await ReceiveAsync(socket, connectTimeout.Token);
+                        receiveTimeout.CancelAfter(TimeSpan.FromSeconds(45));
+                        text = await ReceiveAsync(socket, receiveTimeout.Token);
                     }
                     if (text is null) break;
                     lock (gate) receivedAt = DateTime.UtcNow;
