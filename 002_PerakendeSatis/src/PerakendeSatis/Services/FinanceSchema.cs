@@ -28,10 +28,10 @@ public static class FinanceSchema
         if (opened) connection.Open();
         try
         {
-            using var headers = connection.CreateCommand(); headers.CommandText = "SELECT COUNT(*) FROM sqlite_master WHERE type='table' AND name='Urunler'";
+            using var check = connection.CreateCommand(); check.CommandText = "SELECT COUNT(*) FROM sqlite_master WHERE type='table' AND name='Urunler'";
             // A database without Urunler, or one where every column already exists, is not backed
             // up. A backup is therefore made only when Ensure has columns to add.
-            if (Convert.ToInt32(headers.ExecuteScalar()) == 0 || Columns.All(field => HasColumn(connection, field.Table, field.Column))) return;
+            if (Convert.ToInt32(check.ExecuteScalar()) == 0 || Columns.All(field => HasColumn(connection, field.Table, field.Column))) return;
             var directory = Path.Combine(root, "schema-backups"); Directory.CreateDirectory(directory);
             // The millisecond UTC stamp keeps repeated backups from overwriting each other.
             var path = Path.Combine(directory, $"before-finance-{DateTime.UtcNow:yyyyMMddHHmmssfff}.db");
