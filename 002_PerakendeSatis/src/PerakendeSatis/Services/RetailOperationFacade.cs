@@ -42,9 +42,9 @@ public sealed class RetailOperationFacade
             .Where(x => !x.IptalMi && x.Tarih >= today && x.Tarih < tomorrow)
             .ToListAsync(cancellationToken);
 
-        var activeServices = await _context.Servisler
+        var activeServiceCount = await _context.Servisler
             .AsNoTracking()
-            .CountAsync(x => x.Durum != "Teslim Edildi" && x.Durum != "Iade Edildi", cancellationToken);
+            .CountAsync(x => x.Durum != ServisDurumHelper.TeslimEdildi && x.Durum != ServisDurumHelper.IadeEdildi, cancellationToken);
 
         return new
         {
@@ -54,7 +54,7 @@ public sealed class RetailOperationFacade
             criticalStockCount,
             todaySalesCount,
             todayTotal = todaySales.Sum(x => x.Toplam),
-            activeServiceCount = activeServices,
+            activeServiceCount,
             now = DateTime.Now
         };
     }
