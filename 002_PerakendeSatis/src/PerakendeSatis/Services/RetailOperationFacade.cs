@@ -113,11 +113,9 @@ public sealed class RetailOperationFacade
 
     public async Task<Ayar> GetSettingsAsync(CancellationToken cancellationToken)
     {
-        var model = await _context.Ayarlar
+        return await _context.Ayarlar
             .AsNoTracking()
             .FirstOrDefaultAsync(cancellationToken) ?? new Ayar();
-
-        return model;
     }
 
     public async Task SaveSettingsAsync(Ayar model, CancellationToken cancellationToken)
@@ -156,19 +154,16 @@ public sealed class RetailOperationFacade
                 (x.Barkod ?? string.Empty).Contains(normalizedSearch));
         }
 
-        var items = await query.OrderBy(x => x.Ad).ToListAsync(cancellationToken);
-        return items;
+        return await query.OrderBy(x => x.Ad).ToListAsync(cancellationToken);
     }
 
     public async Task<List<Urun>> GetProductsForSaleAsync(CancellationToken cancellationToken)
     {
-        var items = await _context.Urunler
+        return await _context.Urunler
             .AsNoTracking()
             .Where(x => x.Aktif && x.Stok > 0)
             .OrderBy(x => x.Ad)
             .ToListAsync(cancellationToken);
-
-        return items;
     }
 
     public async Task<Urun> SaveProductAsync(RemoteSaveProductRequest request, CancellationToken cancellationToken)
@@ -226,13 +221,11 @@ public sealed class RetailOperationFacade
 
     public async Task<List<StokGiris>> GetStockEntriesAsync(int productId, CancellationToken cancellationToken)
     {
-        var items = await _context.StokGirisleri
+        return await _context.StokGirisleri
             .AsNoTracking()
             .Where(x => x.UrunId == productId)
             .OrderByDescending(x => x.Tarih)
             .ToListAsync(cancellationToken);
-
-        return items;
     }
 
     public async Task AddStockEntryAsync(int productId, RemoteAddStockEntryRequest request, CancellationToken cancellationToken)
@@ -262,7 +255,7 @@ public sealed class RetailOperationFacade
 
     public async Task<List<Satis>> GetSalesAsync(int take, CancellationToken cancellationToken)
     {
-        var sales = await _context.Satislar
+        return await _context.Satislar
             .AsNoTracking()
             .Include(x => x.Kalemler)
             .ThenInclude(x => x.Urun)
@@ -270,8 +263,6 @@ public sealed class RetailOperationFacade
             .OrderByDescending(x => x.Tarih)
             .Take(take)
             .ToListAsync(cancellationToken);
-
-        return sales;
     }
 
     public async Task SaveSaleAsync(RemoteSaveSaleRequest request, CancellationToken cancellationToken)
@@ -358,7 +349,7 @@ public sealed class RetailOperationFacade
 
     public async Task<List<MobileDeviceSaleProductItem>> GetDeviceProductsForSaleAsync(CancellationToken cancellationToken)
     {
-        var items = await _context.CihazUrunleri
+        return await _context.CihazUrunleri
             .AsNoTracking()
             .Where(x => x.AktifMi)
             .OrderBy(x => x.UrunAdi)
@@ -371,8 +362,6 @@ public sealed class RetailOperationFacade
                 x.SatisFiyati,
                 x.Stoklar.Count(s => s.StokDurumu == CihazStokDurumu.Stokta)))
             .ToListAsync(cancellationToken);
-
-        return items;
     }
 
     public async Task<int> SaveDeviceProductAsync(RemoteDeviceProductCreateRequest request, CancellationToken cancellationToken)
@@ -505,14 +494,12 @@ public sealed class RetailOperationFacade
         if (!urun.AktifMi)
             throw new InvalidOperationException("Pasif cihaz urunleri icin satis yapilamaz.");
 
-        var items = await _context.CihazStoklari
+        return await _context.CihazStoklari
             .AsNoTracking()
             .Where(x => x.CihazUrunId == cihazUrunId && x.StokDurumu == CihazStokDurumu.Stokta)
             .OrderBy(x => x.GirisTarihi)
             .Select(x => new MobileDeviceStockItem(x.Id, x.CihazUrunId, x.IMEI1, x.IMEI2, x.SeriNo, x.Barkod, x.AlisFiyati, x.CihazSatisTipi))
             .ToListAsync(cancellationToken);
-
-        return items;
     }
 
     public async Task SaveDeviceSaleAsync(RemoteDeviceSaleRequest request, CancellationToken cancellationToken)
@@ -775,13 +762,11 @@ public sealed class RetailOperationFacade
         if (!cari.AktifMi)
             throw new InvalidOperationException("Pasif cari icin stoktan urun verilemez.");
 
-        var items = await _context.Urunler
+        return await _context.Urunler
             .AsNoTracking()
             .Where(x => x.Aktif && x.Stok > 0)
             .OrderBy(x => x.Ad)
             .ToListAsync(cancellationToken);
-
-        return items;
     }
 
     public async Task<object> CreateCariStockFisAsync(int cariId, CariStokFisOlusturRequest request, CancellationToken cancellationToken)
@@ -1046,12 +1031,10 @@ public sealed class RetailOperationFacade
 
     public async Task<List<Gider>> GetExpensesAsync(CancellationToken cancellationToken)
     {
-        var items = await _context.Giderler
+        return await _context.Giderler
             .AsNoTracking()
             .OrderByDescending(x => x.Tarih)
             .ToListAsync(cancellationToken);
-
-        return items;
     }
 
     public async Task<decimal> GetTodayExpenseTotalAsync(CancellationToken cancellationToken)
