@@ -1109,14 +1109,14 @@ public sealed class RetailOperationFacade
         var isCariPayment = string.Equals(request.OdemeTipi, "Cari", StringComparison.OrdinalIgnoreCase);
         var islemTuru = isCariPayment ? CariIslemTuru.CihazSatisBorc : CariIslemTuru.CihazSatisUrunTeslim;
         var stokReferansi = !string.IsNullOrWhiteSpace(stok.IMEI1) ? $"IMEI1: {stok.IMEI1}" : $"Stok #{stok.Id}";
-        var aciklamaParcasi = $"{urun.UrunAdi} cihaz satisi. {stokReferansi}. Odeme: {request.OdemeTipi}.";
+        var aciklama = $"{urun.UrunAdi} cihaz satisi. {stokReferansi}. Odeme: {request.OdemeTipi}.";
 
         return new CariHareket
         {
             CariId = request.CariId!.Value,
             IslemTuru = islemTuru,
             Tutar = isCariPayment ? decimal.Round(request.SatisFiyati, 2) : 0,
-            Aciklama = aciklamaParcasi,
+            Aciklama = aciklama,
             Tarih = satisTarihi,
             EvrakNo = request.FaturaNumarasi ?? request.CihazSatisNumarasi
         };
