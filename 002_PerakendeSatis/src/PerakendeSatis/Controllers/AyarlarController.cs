@@ -424,7 +424,7 @@ namespace PerakendeSatis.Controllers
                 },
                 MobilePairingCode = mobilOverview.PairingCode,
                 RemotePairingResult = BuildRemotePairingResultFromTempData(),
-                RemotePairingStatus = _pairingRegistryClientService.ResolveCurrentStatusAsync(),
+                RemotePairingStatus = _pairingRegistryClientService.ResolveCurrentStatus(),
                 OlusturulanKurtarmaKodu = TempData["ServisKilitKurtarmaKodu"] as string,
                 PairedMobileDevices = mobilOverview.PairedDevices.ToList()
             };

@@ -183,7 +183,7 @@ public sealed class PairingRegistryClientService : BackgroundService
     /// Returns a copy taken under the lock, so callers never see a half-applied update or hold the
     /// live status object.
     /// </summary>
-    public PairingRegistryClientStatus ResolveCurrentStatusAsync()
+    public PairingRegistryClientStatus ResolveCurrentStatus()
     {
         lock (_stateLock)
         {
