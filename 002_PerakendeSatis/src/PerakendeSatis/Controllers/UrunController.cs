@@ -40,8 +40,6 @@ namespace PerakendeSatis.Controllers
 
             if (sayfa < 1) sayfa = 1;
 
-            string fxDesc = "TCMB";
-
             var query = _context.Urunler
                                 .Where(u => u.Aktif);
             if (!string.IsNullOrWhiteSpace(q))
@@ -52,7 +50,7 @@ namespace PerakendeSatis.Controllers
             }
             var urunler = await query.AsSplitQuery().OrderBy(x => x.Id).ToListAsync();
 
-            ViewBag.GuncelKur = fxDesc;
+            ViewBag.GuncelKur = "TCMB";
             return View(urunler);
         }
 
